@@ -1,0 +1,28 @@
+using System;
+using System.Data;
+using Dapper;
+
+namespace Mint.Hardware.CashRecycler.CpiBNR.Repositories
+{
+    /// <summary>
+    /// Stores DateTime as seconds since 1970-01-01 and reads it back as a UTC DateTime.
+    /// </summary>
+    public class DateTimeTypeHandler : SqlMapper.TypeHandler<DateTime>
+    {
+        public override void SetValue(IDbDataParameter parameter, DateTime value)
+        {
+            // The subtraction ignores Kind, so 1970-01-02 of any kind is stored as 86400.
+            parameter.Value = (value - new DateTime(1970, 1, 1)).TotalSeconds;
+        }
+
+        public override DateTime Parse(object value)
+        {
+            DateTime EPOC = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            EPOC = EPOC.AddSeconds((double)(value));
+            EPOC = EPOC.ToUniversalTime();
+
+            return EPOC;
+            
+        }
+    }
+}

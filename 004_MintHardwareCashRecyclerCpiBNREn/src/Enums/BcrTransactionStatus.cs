@@ -1,0 +1,13 @@
+namespace Mint.Hardware.CashRecycler.CpiBNR.Entities.Enums
+{
+    /// <summary>
+    /// Coin acceptance progress as reported by the coin recycler; 0xFF marks an unrecognised state.
+    /// </summary>
+    public enum BcrTransactionStatus
+    {
+        WaitingForCoin = 0x01,
+        ProcessingMonetIn = 0x02,
+        ProcessingFinished = 0x03,
+        Unknown =0xFF
+    }
+}
