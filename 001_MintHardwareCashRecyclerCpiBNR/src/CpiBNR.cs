@@ -17,6 +17,7 @@ using Mint.Hardware.CashRecycler.Entities.Interfaces;
 using Mint.Hardware.CashRecycler.Entities.Models;
 using Mint.Hardware.CashRecycler.Entities.Models.Responses;
 using MoneyModel = Mint.Hardware.CashRecycler.Entities.Models.MoneyModel;
+using TransactionType = Mint.Hardware.CashRecycler.CpiBNR.Entities.Enums.TransactionType;
 using Newtonsoft.Json;
 
 namespace Mint.Hardware.CashRecycler.CpiBNR
@@ -107,10 +108,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                 return CashRecyclerConnectionStatus.TransportError;
             }
             bnrDeviceStatus = _bnrMainModule?.GetDeviceStatus();
-            // Init treats only DISPMECH_STATUS_ANOMALY_4 as a healthy BNR status after
-            // initialization; any other value, or a null module, is reported as TransportError and
-            // _isReady stays false.
-            if (bnrDeviceStatus != DeviceStatus.DISPMECH_STATUS_ANOMALY_4)
+            // Init rejects DISPMECH_STATUS_ANOMALY_4, or a null module, after initialization: it is
+            // reported as TransportError and _isReady stays false.
+            if (bnrDeviceStatus is null or DeviceStatus.DISPMECH_STATUS_ANOMALY_4)
             {
                 Actions.OnTransportError?.Invoke();
                 return CashRecyclerConnectionStatus.TransportError;
@@ -126,6 +126,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             _bnrMainModule.OnAmountAccept += OnAmountAccepted;
             _bnrMainModule.OnIncorrectState += OnIncorrectState;
             _bnrMainModule.OnError += OnError;
+            _bnrMainModule.OnDeviceError += OnDeviceError;
+            _bnrMainModule.OnDeviceWarning += OnIncorrectState;
             _bnrMainModule.Logger = Logger;
             _bnrMainModule.OnBeginProcessingEnteredMoney += Actions.BeginProcessingEnteredMoney;
             var bnrInitialized = _bnrMainModule.Init();
@@ -314,7 +316,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                 Logger?.LogInformation("[FinishPayment] FUCKING AGAIN MONEY IN REQUEST!!!!!!!!");
                 // The coin total is read again after the devices go idle, so coins counted during
                 // shutdown are part of the change calculation.
-                _coinAccepted = _cp60000CoinRecycler.CoinAcceptor.RequestMoneyIn();
+                if (UseCoinRecycler)
+                    _coinAccepted = _cp60000CoinRecycler.CoinAcceptor.RequestMoneyIn();
                 Logger?.LogInformation($"[FinishPayment] After request _coinAccepted = {_coinAccepted}!!!!!!!!");
                 Logger?.LogInformation("[FinishPayment] Cash in end start.");
                 // If cash-in cannot be closed, no change is paid. The host gets a PayoutResponse
@@ -539,7 +542,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             // totalAmount is in minor units; with a multiplier of 100, an amount of 15 gives 1500.
             // The BNR module picks its share of notes, and the coins cover the rest.
             var totalAmount = amount * Multiplier;
-            var banknotesAmount = _bnrMainModule.GetChange((int)amount);
+            var banknotesAmount = _bnrMainModule.GetChange((int)totalAmount);
 
             Logger?.LogInformation($"[CpiBNR] Rest cash amount : {banknotesAmount}");
             var coinAmount = totalAmount - banknotesAmount;
@@ -579,9 +582,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             string deviceInfo = GetInfo().Result;
             int counter = 0;
             // Device info is checked up to three times, running TestDevice between tries; the
-            // payment starts only if both "Status : True" and "Status : OnLine" appear in the
-            // text.
-            while ((!deviceInfo.Contains("Status : True") || !deviceInfo.Contains("Status : OnLine")) && counter < 3)
+            // payment starts only if "Status : OnLine" (the BNR) and, with the coin recycler,
+            // "Status : True" appear in the text.
+            while ((UseCoinRecycler && !deviceInfo.Contains("Status : True") || !deviceInfo.Contains("Status : OnLine")) && counter < 3)
             {
                 Logger?.LogError($"[ProceedPay] Payment problems!!!!!!!!!!");
                 counter++;
@@ -602,7 +605,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                 Logger?.LogError($"[ProceedPay] Payment problems!!!!!!!!!!");
             }
 
-            if (!deviceInfo.Contains("Status : True") || !deviceInfo.Contains("Status : OnLine"))
+            if (UseCoinRecycler && !deviceInfo.Contains("Status : True") || !deviceInfo.Contains("Status : OnLine"))
             {
                 Actions.OnTransportError?.Invoke();
                 return;
@@ -809,7 +812,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                             InsertedMoney = moneyIn,
                             IsComplete = true,
                             IsNotEnoughMoney = false,
-                            PayoutAmount = bnrRollBackResult.PayoutAmount / Multiplier,
+                            PayoutAmount = bnrRollBackResult.PayoutAmount,
                             PayoutType = PayoutType.EmptyEscrowRollback,
                             TransactionId = _transactionId
                         });
@@ -1011,7 +1014,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                     CommandInfo = "MoneyCollection " + moneyModel.Denomination,
                     IsOperationExecuted = true
                 });
-            return null;
+            return Task.FromResult(response);
         }
 
         private MoneyCollectingResponse DevicesMoneyCollection(bool toFloatLevel)
@@ -1155,7 +1158,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                 _loaderContentValue = 0;
                 // Uploading stops when either the caller's token or the internal source is
                 // cancelled. TestDevice cancels the internal source while an upload is running.
-                var moneyUploadingCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _moneyUploadingCancellationSource.Token).Token;
+                var moneyUploadingCancellationToken = _moneyUploadingCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _moneyUploadingCancellationSource.Token).Token;
                 _hoppersBalance = _cp60000CoinRecycler?.GetHoppersMoneyModels();
                 Logger?.LogError("[FinishPayment] ClearCashInCallbacks!!!!!!!!!!!!");
                 ClearCashInCallbacks();
@@ -1193,8 +1196,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             finally
             {
                 Logger?.LogInformation("[Cpi] Money uploading - money uploading process canceled.");
-                response = FinishMoneyUploading();
                 _bnrMainModule.CashInEndOperation();
+                response = FinishMoneyUploading();
             }
             return Task.FromResult(response);
         }
@@ -1554,6 +1557,16 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             }
         }
 
+        private void WaitMoneyUploadingFinish()
+        {
+            Logger?.LogInformation("[Cpi bnr] Waiting money uploading finish");
+            while (_moneyUploadingCancellationToken.CanBeCanceled && !_moneyUploadingCancellationToken.IsCancellationRequested)
+            {
+                Task.Delay(50).Wait();
+            }
+            WaitDevicesPaymentFinish();
+        }
+
         private bool GetDevicesTransactionStatus()
         {
             Logger?.LogInformation("[CPI_BNR] GetDevicesTransactionStatus Started");
@@ -1770,7 +1783,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             switch (moneyModel.MoneyType)
             {
                 case MoneyType.Money:
-                    emptiedAmount = _bnrMainModule.ResetCashboxContent();
+                    emptiedAmount = _bnrMainModule.ResetCashboxContent(false);
                     break;
 
                 case MoneyType.Coin:

@@ -11,6 +11,7 @@ using Mint.Hardware.CashRecycler.Entities.Enums;
 using Mint.Hardware.CashRecycler.Entities.Models;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
+using Status = Mei.Bnr.Status;
 
 namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 {

@@ -18,8 +18,7 @@ using Module = Mei.Bnr.Module;
 using Mint.Hardware.CashRecycler.Entities.Interfaces;
 using Mint.Hardware.CashRecycler.CpiBNR.Entities.Enums;
 using Mint.Hardware.CashRecycler.Entities.Enums;
-using Mint.Hardware.CashRecycler.Entities.Exceptions;
-using Mint.Hardware.CashRecycler.Entities.Constants;
+using TransactionType = Mei.Bnr.TransactionType;
 
 namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 {
@@ -121,9 +120,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		public Action<DeviceError> OnDeviceWarning { get; set; }
 
 		/// <summary>
-		/// The handlers for _bnrBase are attached with the delegate values these properties hold
-		/// during construction, and they are still unset at that point. Assigning OnDeviceError or
-		/// OnDeviceWarning later does not reach _bnrBase's events.
+		/// The handlers for _bnrBase read OnDeviceError and OnDeviceWarning when _bnrBase raises
+		/// them, so handlers assigned after construction receive its errors and warnings.
 		/// </summary>
 		public BNRMainModule(BNRMainModuleDispeseAlgorythm? dispenseAlgorithm, string deviceSerialNr = null, string currencyCode = "UAH")
 		{
@@ -137,8 +135,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			if (Logger != null)
 				_bnrBase.logger = Logger;
 
-			_bnrBase.OnError += OnDeviceError;
-			_bnrBase.OnIncorrectState += OnDeviceWarning;
+			_bnrBase.OnError += e => OnDeviceError?.Invoke(e);
+			_bnrBase.OnIncorrectState += e => OnDeviceWarning?.Invoke(e);
 			// Every completion reported by _bnrBase is queued in _finishedOperations, where the
 			// WaitOperationComplete variants pick it up.
 			_bnrBase.OnOperationCompletedEvent += OnOperationCompletedEvent;

@@ -15,7 +15,6 @@ using Mint.Hardware.CashRecycler.Entities.Models;
 using Mint.Hardware.CashRecycler.Entities.Enums;
 using Mint.Hardware.CashRecycler.Entities;
 using Newtonsoft.Json;
-using DeviceStatus = Mint.Hardware.CashRecycler.Entities.Enums.DeviceStatus;
 
 namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
 {
@@ -238,6 +237,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             {
                 Logger?.LogInformation("[CoinRecycler] [AcceptAmount] ClearMoneyCounter start");
                 CoinAcceptor.ClearMoneyCounter();
+                _coinCounter = 0;
                 Logger?.LogInformation("[CoinRecycler] [AcceptAmount] ClearMoneyCounter finish");
                 Logger?.LogInformation($"[CoinRecycler] [AcceptAmount] IsInitialized {_isInitialized}");
                 if (!_isInitialized)
@@ -472,6 +472,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             lock (_coinAcceptorLocker)
             {
                 CoinAcceptor?.ClearMoneyCounter();
+                _coinCounter = 0;
             }
         }
 
@@ -518,6 +519,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
 
                 var moneyUploaded = CoinAcceptor.MoneyInProcess(cancellationToken);
                 CoinAcceptor.ClearMoneyCounter();
+                _coinCounter = 0;
 
                 return moneyUploaded;
             }

@@ -42,7 +42,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
         private List<CoinHopperBalance> _hopperBalances;
         public DeviceTransactionStatus TransactionStatus = DeviceTransactionStatus.Idle;
         List<BcrProgrammedCoin> _programmedCoins;
-        public CoinAcceptorExtended(byte addr, ICctalkConnection configuredConnection, Dictionary<byte, CoinTypeInfo> coins, Dictionary<byte, string> errorNames) :
+        public CoinAcceptorExtended(byte addr, ICctalkConnection configuredConnection, Dictionary<byte, CoinTypeInfo> coins, Dictionary<byte, string> errorNames = null) :
             base(addr, configuredConnection, coins, errorNames)
         {
             // This constructor replaces _rawDev with a CP6000 device before BaseInit. The other
@@ -100,13 +100,13 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             if (DeviceCategory != CctalkDeviceTypes.CoinAcceptor)
                 throw new InvalidOperationException("Connected device is not a coin acceptor. " + DeviceCategory.ToString());
             Logger?.LogInformation("[Coint acceptor] Checking inhibit status.");
-            // Any nonzero inhibit status is answered by writing two 0xFF bytes, which the log
-            // above names as disabling the acceptor.
+            // Any nonzero inhibit status is answered by writing two 0x00 bytes, which disables
+            // the acceptor until a payment enables it.
             var resCheckInhibit = (CoinAcceptorStatus)_rawDev.RequestInhibitStatus();
             if (resCheckInhibit != 0)
             {
                 Logger?.LogInformation("[Coint acceptor] Coin acceptor enabled. disabling coin acceptor.");
-                _rawDev.ModifyInhibitStatus(new byte[] { 0xFF, 0xFF });
+                _rawDev.ModifyInhibitStatus(new byte[] { 0x00, 0x00 });
             }
             Logger?.LogInformation("[Coint acceptor] Requesting device serial.");
             SerialNumber = _rawDev.CmdGetSerial();
@@ -360,7 +360,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
         /// </summary>
         public string PerformSelfCheck()
         {
-            return _rawDev.PerformSelfCheck();
+            return BitConverter.ToString(_rawDev.PerformSelfCheck());
         }
 
         public List<CoinCount> RequestCoinsInByType()

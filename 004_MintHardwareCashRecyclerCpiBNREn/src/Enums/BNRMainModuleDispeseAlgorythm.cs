@@ -8,5 +8,6 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Entities.Enums
         MixAlgorithm= 6041,
         MinBills = 6044,
         OptimumChange = 6064,
+        CashBox = 6065,
     }
 }

@@ -10,5 +10,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Entities.Enums
         MoneyCollection =3,
         MoneyUploading = 4,
         None=5,
+        Payment = MoneyAcception,
+        Rest = Payout,
+        MoneyCollecting = MoneyCollection,
     }
 }

@@ -1,0 +1,15 @@
+using System;
+
+namespace Mint.Hardware.CashRecycler.CpiBNR.CcTalkLib
+{
+    /// <summary>
+    /// A ccTalk exchange failed: port closed, no or incomplete reply, bad echo, bad checksum or a
+    /// reply that does not answer the request.
+    /// </summary>
+    public class CctalkException : Exception
+    {
+        public CctalkException(string message, Exception inner = null) : base(message, inner)
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Mint.Hardware.CashRecycler.Entities.Enums
+{
+    public enum CustomWindowInputType
+    {
+        Text,
+    }
+}

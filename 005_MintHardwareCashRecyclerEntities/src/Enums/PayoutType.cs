@@ -1,0 +1,8 @@
+namespace Mint.Hardware.CashRecycler.Entities.Enums
+{
+    public enum PayoutType
+    {
+        Common,
+        EmptyEscrowRollback,
+    }
+}

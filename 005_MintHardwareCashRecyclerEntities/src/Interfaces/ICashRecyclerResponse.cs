@@ -1,0 +1,6 @@
+namespace Mint.Hardware.CashRecycler.Entities.Interfaces
+{
+    public interface ICashRecyclerResponse
+    {
+    }
+}
