@@ -15,7 +15,7 @@ using TransactionType = Mint.Hardware.CashRecycler.CpiBNR.Entities.Enums.Transac
 CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
 Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
 string Setting(string name, string fallback) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v : fallback;
-string Json(object o) => JsonConvert.SerializeObject(o);
+string Json(object o) => JsonConvert.SerializeObject(o, new Newtonsoft.Json.Converters.StringEnumConverter());
 void Print(string what, object o = null) => Console.WriteLine(o == null ? what : $"{what} {(o is string s ? s : Json(o))}");
 
 ICashRecycler recycler = new CpiBNR(
@@ -43,7 +43,7 @@ recycler.Actions.BeginProcessingEnteredMoney = () => Print("[BeginProcessingEnte
 recycler.Actions.EndProcessingEnteredMoney = () => Print("[EndProcessingEnteredMoney]");
 
 SqLiteRepository repository = null;
-MoneyModel Model(string[] a) => new MoneyModel { Denomination = a[1], Count = int.Parse(a[2]), Value = decimal.Parse(a[3]), MoneyType = Enum.Parse<MoneyType>(a[4]) };
+MoneyModel Model(string[] a) => new MoneyModel { Denomination = a[1].Replace('_', ' '), Count = int.Parse(a[2]), Value = decimal.Parse(a[3]), MoneyType = Enum.Parse<MoneyType>(a[4]) };
 
 object Run(string[] a)
 {
