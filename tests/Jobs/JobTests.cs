@@ -143,6 +143,20 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
         }
 
         [Fact]
+        public void Money_collection_of_one_hopper_pays_out_its_coins_and_answers()
+        {
+            using var kiosk = new Kiosk(coins: true);
+            kiosk.Recycler.Init();
+            var halves = kiosk.Recycler.GetMoneyStatus().Result.Status.PayoutStatus.Single(m => m.MoneyType == MoneyType.Coin && m.Value == 50);
+            kiosk.Recycler.StartMoneyCollection();
+
+            var collected = kiosk.Recycler.MoneyCollection(new MoneyModel { Denomination = halves.Denomination, Count = 3, Value = 50, MoneyType = MoneyType.Coin }).Result;
+
+            Assert.Equal(halves.Denomination, collected.PayoutEmptyingResult.NotesCounts.Single().Denomination);
+            Assert.Equal(halves.Count - 3, kiosk.Stock(MoneyType.Coin, 50));
+        }
+
+        [Fact]
         public void Money_uploading_counts_the_inserted_notes_in_the_available_money()
         {
             using var kiosk = new Kiosk(coins: false);
