@@ -236,8 +236,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             lock (_coinAcceptorLocker)
             {
                 Logger?.LogInformation("[CoinRecycler] [AcceptAmount] ClearMoneyCounter start");
-                CoinAcceptor.ClearMoneyCounter();
-                _coinCounter = 0;
+                ClearMoneyCounters();
                 Logger?.LogInformation("[CoinRecycler] [AcceptAmount] ClearMoneyCounter finish");
                 Logger?.LogInformation($"[CoinRecycler] [AcceptAmount] IsInitialized {_isInitialized}");
                 if (!_isInitialized)
@@ -518,8 +517,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                     return null;
 
                 var moneyUploaded = CoinAcceptor.MoneyInProcess(cancellationToken);
-                CoinAcceptor.ClearMoneyCounter();
-                _coinCounter = 0;
+                ClearMoneyCounters();
 
                 return moneyUploaded;
             }

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace Cp6000Simulator
 {
-    internal sealed unsafe class Pty : IDisposable
+    public sealed unsafe class Pty : IDisposable
     {
         private readonly int _master;
         private readonly int _slave;

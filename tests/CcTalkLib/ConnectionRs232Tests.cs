@@ -55,16 +55,18 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
         /// </summary>
         private static CctalkMessage Exchange(byte[] reply, out byte[] sent)
         {
-            using var pty = new PseudoTerminal();
+            using var pty = Cp6000Simulator.Pty.Open();
             using var connection = new ConnectionRs232 { PortName = pty.SlavePath, BaudRate = 115200, RemoveEcho = true, Timeout = 300 };
             connection.Open();
             var device = Task.Run(() =>
             {
-                var request = new byte[RequestFrame.Length];
-                pty.Master.ReadExactly(request);
-                pty.Master.Write(request);
-                if (reply != null) pty.Master.Write(reply);
-                return request;
+                var request = new List<byte>();
+                var buffer = new byte[RequestFrame.Length];
+                for (int n; request.Count < buffer.Length && (n = pty.Read(buffer, 2000)) > 0;)
+                    request.AddRange(buffer.Take(n));
+                pty.Write(request.ToArray(), request.Count);
+                if (reply != null) pty.Write(reply, reply.Length);
+                return request.ToArray();
             });
             var request = new CctalkMessage { DestAddr = 2, SourceAddr = 1, Header = 231, Data = new byte[] { 0xFF, 0xFF } };
             try
