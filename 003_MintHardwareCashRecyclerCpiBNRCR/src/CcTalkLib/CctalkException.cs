@@ -3,8 +3,7 @@ using System;
 namespace Mint.Hardware.CashRecycler.CpiBNR.CcTalkLib
 {
     /// <summary>
-    /// A ccTalk exchange failed: port closed, no or incomplete reply, bad echo, bad checksum or a
-    /// reply that does not answer the request.
+    /// A ccTalk exchange failed: port closed, no or incomplete reply, or bad checksum.
     /// </summary>
     public class CctalkException : Exception
     {

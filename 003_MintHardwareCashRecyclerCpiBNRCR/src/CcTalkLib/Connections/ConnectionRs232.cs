@@ -80,8 +80,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CcTalkLib.Connections
                     // A late reply to an earlier request must not be taken for this one.
                     _port.DiscardInBuffer();
                     _port.Write(frame, 0, frame.Length);
-                    if (RemoveEcho && !Read(frame.Length, elapsed).AsSpan().SequenceEqual(frame))
-                        throw new CctalkException($"ccTalk echo differs from the request {request}");
+                    if (RemoveEcho) Read(frame.Length, elapsed);
                     var head = Read(4, elapsed);
                     reply = new byte[head[1] + 5];
                     head.CopyTo(reply, 0);
@@ -97,8 +96,6 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CcTalkLib.Connections
                 }
                 if (!checksumHandler.Check(reply))
                     throw new CctalkException($"Bad checksum in the ccTalk reply {BitConverter.ToString(reply)} to {request}");
-                if (reply[0] != request.SourceAddr || reply[2] != request.DestAddr)
-                    throw new CctalkException($"The ccTalk reply {BitConverter.ToString(reply)} does not answer {request}");
                 return CctalkMessage.FromFrame(reply);
             }
         }

@@ -8,37 +8,24 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CcTalkLib.Messages
     /// </summary>
     public class CctalkMessage
     {
-        public const int MaxDataLength = 252;
-
-        private byte[] _data = Array.Empty<byte>();
-
         public byte DestAddr { get; set; }
 
         public byte SourceAddr { get; set; }
 
         public byte Header { get; set; }
 
-        /// <summary>
-        /// Never null: null is stored as an empty array.
-        /// </summary>
-        public byte[] Data
-        {
-            get => _data;
-            set => _data = value ?? Array.Empty<byte>();
-        }
+        public byte[] Data { get; set; } = Array.Empty<byte>();
 
-        public int DataLength => _data.Length;
+        public int DataLength => Data.Length;
 
         public byte[] ToFrame(ICctalkChecksum checksumHandler)
         {
-            if (_data.Length > MaxDataLength)
-                throw new CctalkException($"ccTalk data too long: {_data.Length} bytes, at most {MaxDataLength}");
-            var frame = new byte[_data.Length + 5];
+            var frame = new byte[Data.Length + 5];
             frame[0] = DestAddr;
-            frame[1] = (byte)_data.Length;
+            frame[1] = (byte)Data.Length;
             frame[2] = SourceAddr;
             frame[3] = Header;
-            _data.CopyTo(frame, 4);
+            Data.CopyTo(frame, 4);
             checksumHandler.CalcAndApply(frame);
             return frame;
         }
@@ -59,7 +46,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CcTalkLib.Messages
 
         public override string ToString()
         {
-            return $"[{SourceAddr}->{DestAddr} header {Header} data {BitConverter.ToString(_data)}]";
+            return $"[{SourceAddr}->{DestAddr} header {Header} data {BitConverter.ToString(Data)}]";
         }
     }
 }
