@@ -707,12 +707,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                 WaitDevicesPaymentFinish();
                 Logger?.LogWarning($"[Cpi] End transaction - payment finished");
 
-                if (_bnrMainModule.TransactionStatus == DeviceTransactionStatus.Busy)
-                {
-                    Logger?.LogWarning($"[Cpi] End transaction - starting cash in end operation");
-                    var result = _bnrMainModule.CashInEndOperation();
-                    Logger?.LogWarning($"[Cpi] End transaction - cash in end operation finished - {result}");
-                }
+                Logger?.LogWarning($"[Cpi] End transaction - starting cash in end operation");
+                var result = _bnrMainModule.CashInEndOperation();
+                Logger?.LogWarning($"[Cpi] End transaction - cash in end operation finished - {result}");
 
                 _sessionAmount = 0;
 
@@ -883,7 +880,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                 Logger?.LogInformation("[CpiBNR] Action invoking");
                 Actions.OnResponse?.Invoke(new PayoutResponse()
                 {
-                    InsertedMoney = (decimal)restAmount,
+                    InsertedMoney = (decimal)restAmount / Multiplier,
                     IsComplete = false,
                     IsNotEnoughMoney = false,
                     PayoutAmount = (decimal)paidAmount / Multiplier,
@@ -1257,6 +1254,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             // and a cancelled source would end the next upload at once.
             _moneyUploadingCancellationSource?.Dispose();
             _moneyUploadingCancellationSource = new CancellationTokenSource();
+            _transactionType = TransactionType.None;
             return _moneyUploadingResponse;
         }
 

@@ -506,8 +506,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
         }
 
         /// <summary>
-        /// Returns null when there is no device. The money counter is cleared after intake, so the
-        /// next intake starts from zero.
+        /// Returns null when there is no device. The money counter is cleared before and after intake,
+        /// so each intake starts from zero.
         /// </summary>
         public List<CoinCount> MoneyUploading(CancellationToken cancellationToken, int bulkMode = 1)
         {
@@ -516,6 +516,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                 if (CoinAcceptor == null)
                     return null;
 
+                ClearMoneyCounters();
                 var moneyUploaded = CoinAcceptor.MoneyInProcess(cancellationToken);
                 ClearMoneyCounters();
 

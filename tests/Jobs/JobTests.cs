@@ -56,12 +56,14 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
             Assert.Equal(0.5m, paid.Payout);
             Assert.Contains("OnPaymentFinish Ok", kiosk.Seen);
             Assert.Equal(halves - 1, kiosk.Stock(MoneyType.Coin, 50));
+            Assert.All(kiosk.Seen.OfType<PayoutResponse>(), r => Assert.Equal(0.5m, r.InsertedMoney));
         }
 
         [Fact]
         public void Cancel_hands_back_the_inserted_note_and_coin()
         {
-            using var kiosk = new Kiosk(coins: true, insertedCoins: "100");
+            // The 5.00 coin comes 3 s after the first, once the payment is cancelled: uploading takes it.
+            using var kiosk = new Kiosk(coins: true, insertedCoins: "100 500", coinGapMs: 3000);
             kiosk.Recycler.Init();
             Kiosk.InsertNotes("5000");
             kiosk.Recycler.ProceedPay(100);
@@ -73,22 +75,27 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
             var handedBack = kiosk.Await<PayoutResponse>(r => r.PayoutType == PayoutType.EmptyEscrowRollback && r.IsComplete);
             Assert.Equal(51m, handedBack.InsertedMoney);
             Assert.Equal(51m, handedBack.PayoutAmount);
+            using var uploading = new CancellationTokenSource(TimeSpan.FromSeconds(6));
+            Assert.Equal(500m, kiosk.Recycler.MoneyUploading(uploading.Token).Result.InsertedMoney.Single(m => m.MoneyType == MoneyType.Coin).Value);
         }
 
         [Fact]
-        public void EndTransaction_stops_taking_money()
+        public void EndTransaction_stores_the_inserted_notes_and_stops_taking_money()
         {
             using var kiosk = new Kiosk(coins: false);
             kiosk.Recycler.Init();
+            var twenties = kiosk.Stock(MoneyType.Money, 2000);
+            Kiosk.InsertNotes("2000");
             kiosk.Recycler.ProceedPay(100);
-            kiosk.Await<string>(s => s == "OnPaymentStart");
+            kiosk.Await<CashInResponse>();
 
             kiosk.Recycler.EndTransaction().Wait();
             Kiosk.InsertNotes("5000");
             Thread.Sleep(1500);
 
+            Assert.Equal(twenties + 1, kiosk.Stock(MoneyType.Money, 2000));
             Assert.Equal("5000", Environment.GetEnvironmentVariable("BNR_NOTES"));
-            Assert.Empty(kiosk.Seen.OfType<CashInResponse>());
+            Assert.Single(kiosk.Seen.OfType<CashInResponse>());
         }
 
         [Fact]
@@ -169,6 +176,12 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
 
             Assert.Equal(2, uploaded.InsertedMoney.Single(m => m.Value == 5000).Count);
             Assert.Equal(fifties + 2, uploaded.AvaliableMoney.Single(m => m.Value == 5000).Count);
+
+            // TestDevice after an upload must not end the next one.
+            kiosk.Recycler.TestDevice().Wait();
+            Kiosk.InsertNotes("2000");
+            using var again = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+            Assert.Single(kiosk.Recycler.MoneyUploading(again.Token).Result.InsertedMoney, m => m.Value == 2000);
         }
 
         [Fact]
