@@ -85,14 +85,14 @@ object Run(string[] a)
             {
                 Id = Guid.Parse(a[1]), TransactionTypeId = Enum.Parse<TransactionType>(a[2]), RequestedAmount = decimal.Parse(a[3]),
                 AcceptedAmount = decimal.Parse(a[4]), TransactionStatus = a[5], Message = a[6], CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now
-            });
-            return "sent";
+            }).Wait();
+            return "done";
         case "detail-add":
             new TransactionDetailtsDataController(repository).CreateTransactionDetail(new TransactionDetailSqlModel
             {
                 TransactionGuidId = Guid.Parse(a[1]), Denomination = a[2], Count = int.Parse(a[3]), CreatedAt = DateTime.Now
-            });
-            return "sent";
+            }).Wait();
+            return "done";
         case "transactions": return repository.GetManyAsync<dynamic>("SELECT * FROM _Transaction").Result;
         case "details": return repository.GetManyAsync<dynamic>("SELECT * FROM TransactionDetails WHERE TransactionId = @TransactionId", new { TransactionId = a[1] }).Result;
         default: return $"unknown command {a[0]}";

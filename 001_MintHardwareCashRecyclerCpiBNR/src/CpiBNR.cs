@@ -268,11 +268,14 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             Logger?.LogInformation($"_isDispenseInProgress: {_isDispenseInProgress}");
 
             // The flag is static, so it is shared across instances. It keeps a second accept
-            // callback from starting a second settlement while change is being paid.
+            // callback from starting a second settlement while change is being paid; one that
+            // waited on the lock finds the payment settled and returns.
             if (_isDispenseInProgress)
                 return;
             lock (_finishPayentLocker)
             {
+                if (_isDispenseInProgress || _transactionType != TransactionType.Payment)
+                    return;
                 Logger?.LogInformation("[FinishPayment] Force stop");
                 BNRMainModule.BNRMainModule.ForceStopCashReceiving = true;
                 _isDispenseInProgress = true;
@@ -346,6 +349,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                         TransactionId = _transactionId
 
                     });
+                    BNRMainModule.BNRMainModule.ForceStopCashReceiving = false;
+                    _transactionType = TransactionType.None;
+                    _isDispenseInProgress = default;
                     return;
                 }
 
@@ -387,7 +393,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                         Actions.OnTransportError?.Invoke();
                         Actions.OnResponse?.Invoke(new PayoutResponse()
                         {
-                            InsertedMoney = totalAcceptedAmount,
+                            InsertedMoney = totalAcceptedAmount / Multiplier,
                             IsComplete = false,
                             IsNotEnoughMoney = ex.IsNoEnoughMoney,
                             PayoutAmount = ex.PayoutAmount,
@@ -397,6 +403,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                     catch (Exception ex)
                     {
                         Logger?.LogError(ex, $"[FinishPayment] EXCEPTION: {ex.Message}");
+                        Actions.OnTransportError?.Invoke();
                     }
 
                 }
@@ -772,6 +779,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                     Logger?.LogWarning("[Cpi bnr] bnr escrow was emptied. Trying to dispense change from recyclers");
                     var result = _bnrMainModule.CashInEndOperation();
                     var rest = (int)(_cashAccepted + _coinAccepted);
+                    _paymentCancellationTokenSource = new CancellationTokenSource();
                     DispenseRest(rest, PayoutType.EmptyEscrowRollback);
                 }
                 else
@@ -1086,7 +1094,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             return response;
         }
 
-        private List<MoneyModel> CashMoneyCollection(bool emptyToFloatPoint = false, bool resetDepositCounters = true)
+        private List<MoneyModel> CashMoneyCollection(bool emptyToFloatPoint = false, bool resetDepositCounters = true, int attempt = 0)
         {
             try
             {
@@ -1098,13 +1106,12 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             catch(Exception ex)
             {
                 // A failure whose message mentions XFS cancels the current BNR operation, waits
-                // 500 ms and retries without emptying to float. Each further failure of the same
-                // kind retries again, with no limit.
-                if (ex.Message.ToLower().Contains("xfs"))
+                // 500 ms and retries without emptying to float, up to three times.
+                if (ex.Message.ToLower().Contains("xfs") && attempt < 3)
                 {
                     _bnrMainModule.Cancel();
                     Task.Delay(500).Wait();
-                    return CashMoneyCollection(false, true);
+                    return CashMoneyCollection(false, true, attempt + 1);
                 }
                 return null;
             }
@@ -1140,12 +1147,13 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
 
         public Task<MoneyUploadingResponse> MoneyUploading(CancellationToken cancellationToken)
         {
-            MoneyUploadingResponse response;
+            MoneyUploadingResponse response = new MoneyUploadingResponse();
+            var devicesOperational = false;
             try
             {
                 WaitDeviceEnabledStatus();
                 Logger?.LogInformation("[Cpi] starting money uploading process.");
-                var devicesOperational = MakeDevicesOperational();
+                devicesOperational = MakeDevicesOperational();
                 if (!devicesOperational)
                     return Task.FromResult(new MoneyUploadingResponse());
 
@@ -1165,6 +1173,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                 Task.Factory.StartNew(() => _bnrMainModule.MoneyUploading(moneyUploadingCancellationToken), moneyUploadingCancellationToken);
                 if (UseCoinRecycler)
                 {
+                    _cp60000CoinRecycler.CoinAcceptor.CanCancelMoneyUploading -= CanCancelMoneyUploading;
                     _cp60000CoinRecycler.CoinAcceptor.CanCancelMoneyUploading += CanCancelMoneyUploading;
                     _cp60000CoinRecycler.OnCoinAccept += OnCoinCollectionAmountAccept;
                     Logger?.LogInformation("[Cpi] Money uploading - starting bcr money acception process.");
@@ -1192,9 +1201,13 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             }
             finally
             {
-                Logger?.LogInformation("[Cpi] Money uploading - money uploading process canceled.");
-                _bnrMainModule.CashInEndOperation();
-                response = FinishMoneyUploading();
+                // An upload that never started has nothing to finish.
+                if (devicesOperational)
+                {
+                    Logger?.LogInformation("[Cpi] Money uploading - money uploading process canceled.");
+                    _bnrMainModule.CashInEndOperation();
+                    response = FinishMoneyUploading();
+                }
             }
             return Task.FromResult(response);
         }
@@ -1378,7 +1391,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                     ErrorType = ErrorType.Info,
                     Key = "get_money_status_operation_error"
                 });
-                return null;
+                return Task.FromException<MoneyStatusResponse>(ex);
             }
         }
 

@@ -26,7 +26,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
         public void Dispose() => File.Delete(_path);
 
         [Fact]
-        public async Task Money_status_replace_keeps_one_row_and_id_takes_latest_max_count_but_stores_a_null_count()
+        public async Task Money_status_replace_keeps_one_row_and_id_takes_latest_max_count_and_adds_the_count()
         {
             var controller = new MoneyStatusController(_repository);
 
@@ -35,48 +35,52 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
             await controller.CreateOrUpdateMoneyStatus(new MoneyModel { Denomination = "EUR_50", Count = 2, MaxCount = 80 });
             var second = Assert.Single(await _repository.GetManyAsync<dynamic>("SELECT * FROM MoneyStatus"));
 
-            // First call: (SELECT Count ...) finds no row, NULL + 3 is NULL; the Id comes from the rowid.
-            Assert.Null(first.Count);
-            Assert.Null(first.CreatedAt);
-            // Second call: NULL + 2 is still NULL; REPLACE reuses the stored Id.
+            // First call: no row yet, so the count starts at 0; the Id comes from the rowid.
+            Assert.Equal(3L, (long)first.Count);
+            Assert.NotNull(first.CreatedAt);
+            // Second call: 3 + 2; REPLACE reuses the stored Id.
             Assert.Equal((long)first.Id, (long)second.Id);
-            Assert.Null(second.Count);
+            Assert.Equal(5L, (long)second.Count);
             Assert.Equal(80L, (long)second.MaxCount);
 
             var status = Assert.Single(await controller.GetMoneyStatus());
             Assert.Equal("EUR_50", status.Denomination);
             Assert.Equal(80, status.MaxCount);
-            Assert.Equal(0, status.Count);
+            Assert.Equal(5, status.Count);
         }
 
         [Fact]
-        public async Task Transaction_row_holds_guid_text_type_id_amounts_status_and_message_whatever_the_callers_culture()
+        public async Task Transaction_row_holds_guid_text_type_id_amounts_status_message_and_dates_whatever_the_callers_culture()
         {
             var id = Guid.NewGuid();
+            var created = new DateTime(2024, 5, 13, 10, 0, 0, DateTimeKind.Utc);
+            var transaction = new TransactionSqlModel
+            {
+                Id = id, TransactionTypeId = TransactionType.MoneyAcception, RequestedAmount = 20m, AcceptedAmount = 12.50m,
+                TransactionStatus = "Completed", Message = "paid", CreatedAt = created, UpdatedAt = created,
+            };
             var culture = Thread.CurrentThread.CurrentCulture;
             try
             {
-                // A decimal comma would make "12,50" text; the controller switches to en-GB first.
+                // A decimal comma would make "12,50" text; the controller formats the amounts with en-GB.
                 Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture("de-DE");
-                new TransactionDataController(_repository).CreateTransaction(new TransactionSqlModel
-                {
-                    Id = id, TransactionTypeId = TransactionType.MoneyAcception, RequestedAmount = 20m, AcceptedAmount = 12.50m,
-                    TransactionStatus = "Completed", Message = "paid", CreatedAt = new DateTime(2024, 5, 13, 10, 0, 0),
-                });
+                await new TransactionDataController(_repository).CreateTransaction(transaction);
             }
             finally
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
 
-            var row = await PollSingleAsync("SELECT * FROM _Transaction");
+            // A second insert of the same id fails, and the caller sees it.
+            await Assert.ThrowsAnyAsync<Exception>(() => new TransactionDataController(_repository).CreateTransaction(transaction));
+            var row = Assert.Single(await _repository.GetManyAsync<dynamic>("SELECT * FROM _Transaction"));
             Assert.Equal(id.ToString(), (string)row.Id);
             Assert.Equal(2L, (long)row.TransactionTypeId);
             Assert.Equal(20.0, Convert.ToDouble(row.RequestedAmount, CultureInfo.InvariantCulture));
             Assert.Equal(12.5, Convert.ToDouble(row.AcceptedAmount, CultureInfo.InvariantCulture));
             Assert.Equal("Completed", (string)row.TransactionStatus);
             Assert.Equal("paid", (string)row.Message);
-            Assert.Equal("13/05/2024 10:00:00", (string)row.CreatedAt);
+            Assert.Equal(created, (await _repository.GetOneAsync<TransactionSqlModel>("SELECT CreatedAt FROM _Transaction")).CreatedAt);
         }
 
         [Fact]
@@ -84,12 +88,12 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
         {
             var transaction = Guid.NewGuid();
 
-            new TransactionDetailtsDataController(_repository).CreateTransactionDetail(new TransactionDetailSqlModel
+            await new TransactionDetailtsDataController(_repository).CreateTransactionDetail(new TransactionDetailSqlModel
             {
                 Denomination = "EUR_20", Count = 4, TransactionId = 7, TransactionGuidId = transaction,
             });
 
-            var row = await PollSingleAsync("SELECT * FROM TransactionDetails");
+            var row = Assert.Single(await _repository.GetManyAsync<dynamic>("SELECT * FROM TransactionDetails"));
             Assert.Equal("EUR_20", (string)row.Denomination);
             Assert.Equal(4L, (long)row._Count);
             Assert.Equal(transaction.ToString(), (string)row.TransactionId);
@@ -128,17 +132,6 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
             public DateTime At { get; set; }
             public Guid G { get; set; }
             public Guid? N { get; set; }
-        }
-
-        /// <summary>Waits up to 2 s for a fire-and-forget insert, then expects exactly one row.</summary>
-        private async Task<dynamic> PollSingleAsync(string sql)
-        {
-            for (var until = DateTime.UtcNow.AddSeconds(2); ; await Task.Delay(20))
-            {
-                var rows = (await _repository.GetManyAsync<dynamic>(sql)).ToList();
-                if (rows.Count > 0 || DateTime.UtcNow > until)
-                    return Assert.Single(rows);
-            }
         }
     }
 }

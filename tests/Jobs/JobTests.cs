@@ -196,6 +196,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
             Assert.Equal(new decimal[] { 10, 25, 50, 100, 200, 500 }, status.PayoutStatus.Where(m => m.MoneyType == MoneyType.Coin).Select(m => m.Value));
             Assert.Contains(status.CashBoxStatus, m => m.MoneyType == MoneyType.Coin);
             Assert.Contains(status, kiosk.Seen);
+            // Once the coin recycler is gone, the task faults with the error.
+            kiosk.StopSimulator();
+            Assert.True(kiosk.Recycler.GetMoneyStatus().IsFaulted);
         }
 
         [Fact]

@@ -29,15 +29,14 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.DataControllers
         /// </summary>
         public Task CreateOrUpdateMoneyStatus(MoneyModel moneyModel)
         {
-            // Id and CreatedAt are copied from the existing row so REPLACE keeps them; for a new
-            // denomination they are null, and the summed Count is null too because null plus a
-            // number is null.
+            // Id, Count and CreatedAt are taken from the existing row so REPLACE keeps them; for a
+            // new denomination the Id comes from the rowid, Count starts at 0 and CreatedAt is now.
             return _sqLiteRepository.ExecuteNonQueryAsync($"INSERT OR REPLACE INTO MoneyStatus (Id, Denomination, Count, MaxCount, CreatedAt, UpdatedAt) " +
                 $"VALUES(" + $"(SELECT Id From MoneyStatus WHERE Denomination = @Denomination)," +
                 $"@Denomination," +
-                $"(SELECT Count From {TableName} WHERE Denomination = @Denomination) + @Count," +
+                $"IFNULL((SELECT Count From {TableName} WHERE Denomination = @Denomination), 0) + @Count," +
                 $"@MaxCount," +
-                $"(SELECT CreatedAt FROM MoneyStatus WHERE Denomination = @Denomination)," +
+                $"IFNULL((SELECT CreatedAt FROM MoneyStatus WHERE Denomination = @Denomination), @UpdatedAt)," +
                 $"@UpdatedAt)",
                 new { moneyModel.Denomination, moneyModel.Count, moneyModel.MaxCount, UpdatedAt = DateTime.Now });
         }

@@ -1,7 +1,7 @@
 using Mint.Hardware.CashRecycler.CpiBNR.Entities.Models;
 using Mint.Hardware.CashRecycler.CpiBNR.Repositories;
 using System.Globalization;
-using System.Threading;
+using System.Threading.Tasks;
 
 namespace Mint.Hardware.CashRecycler.CpiBNR.DataControllers
 {
@@ -18,14 +18,14 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.DataControllers
         }
 
         /// <summary>
-        /// The returned task is not awaited, so the caller cannot observe completion or errors.
+        /// The returned task completes when the row is stored, and faults if the insert fails.
         /// </summary>
-        public void CreateTransaction(TransactionSqlModel model)
+        public Task CreateTransaction(TransactionSqlModel model)
         {
-            // Sets en-GB for the rest of this thread, because the interpolations below format
-            // decimals and dates with the current culture, e.g. 13/05/2024 rather than 5/13/2024.
-            Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture("en-GB");
-            _sqLiteRepository.ExecuteNonQueryAsync($"INSERT INTO {TableName} ({Fields}) VALUES (@Id," +
+            // The amounts are formatted with en-GB, whatever the caller's culture; the dates go
+            // through the registered DateTimeTypeHandler.
+            var culture = CultureInfo.CreateSpecificCulture("en-GB");
+            return _sqLiteRepository.ExecuteNonQueryAsync($"INSERT INTO {TableName} ({Fields}) VALUES (@Id," +
                 $"@TransactionTypeId," +
                 $"@RequestedAmount," +
                 $"@AcceptedAmount," +
@@ -36,12 +36,12 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.DataControllers
                 {
                     Id = $"{model.Id}",
                     TransactionTypeId = (int)model.TransactionTypeId,
-                    RequestedAmount = $"{model.RequestedAmount}",
-                    AcceptedAmount = $"{model.AcceptedAmount}",
+                    RequestedAmount = model.RequestedAmount.ToString(culture),
+                    AcceptedAmount = model.AcceptedAmount.ToString(culture),
                     TransactionStatus = $"{model.TransactionStatus}",
                     Message = $"{model.Message}",
-                    CreatedAt = $"{model.CreatedAt}",
-                    UpdatedAt = $"{model.UpdatedAt}"
+                    model.CreatedAt,
+                    model.UpdatedAt
                 });
         }
     }

@@ -1,6 +1,7 @@
 using Mint.Hardware.CashRecycler.CpiBNR.Entities.Models;
 using Mint.Hardware.CashRecycler.CpiBNR.Repositories;
 using System;
+using System.Threading.Tasks;
 
 namespace Mint.Hardware.CashRecycler.CpiBNR.DataControllers
 {
@@ -16,12 +17,13 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.DataControllers
         }
 
         /// <summary>
-        /// Not awaited; failures are not reported to the caller.
+        /// The returned task completes when the row is stored, and faults if the insert fails;
+        /// await the parent transaction's insert first.
         /// </summary>
-        public void CreateTransactionDetail(TransactionDetailSqlModel model)
+        public Task CreateTransactionDetail(TransactionDetailSqlModel model)
         {
             // The column is named _Count in the table but bound from the Count property.
-            _sqLiteRepository.ExecuteNonQueryAsync($"INSERT INTO TransactionDetails (Denomination, _Count, CreatedAt, TransactionId) VALUES (@Denomination," +
+            return _sqLiteRepository.ExecuteNonQueryAsync($"INSERT INTO TransactionDetails (Denomination, _Count, CreatedAt, TransactionId) VALUES (@Denomination," +
                 $"@Count," +
                 $"@CreatedAt," +
                 $"@TransactionGuidId)",
@@ -29,7 +31,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.DataControllers
                 {
                     Denomination = $"{model.Denomination}",
                     model.Count,
-                    CreatedAt = $"{model.CreatedAt}",
+                    model.CreatedAt,
                     TransactionGuidId = $"{model.TransactionGuidId}"
                 });
         }

@@ -11,8 +11,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Repositories
     {
         public override void SetValue(IDbDataParameter parameter, DateTime value)
         {
-            // The subtraction ignores Kind, so 1970-01-02 of any kind is stored as 86400.
-            parameter.Value = (value - new DateTime(1970, 1, 1)).TotalSeconds;
+            // A local or unspecified time is converted to UTC first, so it reads back as the same instant.
+            parameter.Value = (value.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalSeconds;
         }
 
         public override DateTime Parse(object value)

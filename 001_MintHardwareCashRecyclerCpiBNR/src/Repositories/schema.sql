@@ -1,6 +1,6 @@
 -- Tables for MoneyStatusController, TransactionDataController and TransactionDetailtsDataController.
 -- Dates written through DateTimeTypeHandler are seconds since 1970 (REAL); the transaction log's
--- values arrive as text, and Guids as their hyphenated text (GuidTypeHandler).
+-- other values arrive as text, and Guids as their hyphenated text (GuidTypeHandler).
 CREATE TABLE IF NOT EXISTS MoneyStatus (
     Id INTEGER PRIMARY KEY,
     Denomination TEXT,
@@ -16,13 +16,13 @@ CREATE TABLE IF NOT EXISTS _Transaction (
     AcceptedAmount NUMERIC,
     TransactionStatus TEXT,
     Message TEXT,
-    CreatedAt TEXT,
-    UpdatedAt TEXT
+    CreatedAt REAL,
+    UpdatedAt REAL
 );
 CREATE TABLE IF NOT EXISTS TransactionDetails (
     Id INTEGER PRIMARY KEY,
     Denomination TEXT,
     _Count INTEGER,
-    CreatedAt TEXT,
+    CreatedAt REAL,
     TransactionId TEXT
 );
