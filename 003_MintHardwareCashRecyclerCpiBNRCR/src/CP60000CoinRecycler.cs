@@ -389,8 +389,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                     {
                         // If the first Init fails, Init is retried with pending events ignored.
                         // When that retry leaves the device uninitialized, it is disposed and
-                        // false is returned. When it succeeds, the original error is still thrown,
-                        // and TryCreateCoinAcceptor then disposes the device.
+                        // false is returned. When it succeeds, start-up goes on with the device.
                         CoinAcceptor.Init(ignoreLastEvents);
                     }
                     catch (Exception exp)
@@ -407,8 +406,6 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                             DisposeCoinAcceptor();
                             return false;
                         }
-
-                        throw new DeviceInitializationException("Error during BCR device initializating.", exp);
                     }
 
                     // The result is unused, but the call is one more round trip that must succeed
@@ -443,9 +440,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                     Logger?.LogError("[DisposeCoinAcceptor] Cant close the connection");
                 }
 
-                // Reading CoinAcceptor here can trigger a reconnect when the device field is null,
-                // because the getter tries to create one.
-                if (CoinAcceptor == null)
+                // The field is read here, not the property, so disposing never creates a device.
+                if (_coinAcceptor == null)
                     return;
 
                 if (CoinAcceptor.IsInitialized)
@@ -462,6 +458,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                 }
 
                 CoinAcceptor.Dispose();
+                // The next use of CoinAcceptor creates a new device.
+                _coinAcceptor = null;
                 _isInitialized = false;
             }
         }
@@ -705,9 +703,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             {
                 lock (_coinAcceptorLocker)
                 {
-                    var allHoppers = CoinAcceptor.RequestAllHoppersBalances();
-                    // Unlike the other overload, empty identifiers are not filtered here, so
-                    // GetCoinValue receives whatever identifier the device reports.
+                    // As in the other overload, hoppers without a coin identifier are left out.
+                    var allHoppers = CoinAcceptor.RequestAllHoppersBalances().Where(h => !string.IsNullOrEmpty(h.CoinIdentifier));
                     var hopperWithCoins = allHoppers.FirstOrDefault(h => GetCoinValue(h.CoinIdentifier) == moneyModel.Value);
                     if (hopperWithCoins != null && hopper.Count > floatLevel)
                     {

@@ -116,10 +116,10 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                 return 0;
             }
 
-            // Reports enabled (1) only when both inhibit mask bytes are non-zero; a response
-            // shorter than two bytes counts as disabled (0), so a short reply can't be told apart
-            // from a disabled device.
-            var enabled = (respond.Data[0] > 0 && respond.Data[1] > 0) ? 1 : 0;
+            // Reports enabled (1) when either inhibit mask byte is non-zero, that is when any coin
+            // position is accepted; a response shorter than two bytes counts as disabled (0), so a
+            // short reply can't be told apart from a disabled device.
+            var enabled = (respond.Data[0] > 0 || respond.Data[1] > 0) ? 1 : 0;
             return enabled;
         }
 
@@ -213,9 +213,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                 return null;
 
             var data = respond.Data;
-            // Only the first byte is returned, though 11 bytes are required; a short reply gives
-            // null.
-            return data[0];
+            // The first 4 bytes are the sum as a 32-bit integer in host byte order, as in
+            // RequestMoneyIn; a reply under 11 bytes gives null.
+            return BitConverter.ToInt32(data, 0);
         }
         //         126	Clear money counters	 	Resets money counters
         public void ClearMoneyCounters()
@@ -307,8 +307,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
         //         119	Request hopper balance	0, 1, 2 – up to 7		
         public CoinHopperBalance RequestHopperBalance(int hopperNo)
         {
-            // All four bytes of the int hopper number are sent as the payload, not one byte.
-            CctalkMessage request = CreateMessage(119, BitConverter.GetBytes(hopperNo));
+            // The hopper number is sent as the single payload byte.
+            CctalkMessage request = CreateMessage(119, new[] { (byte)hopperNo });
             CctalkMessage response = Connection.Send(request, _checksumHandler);
 
             if (response.Data.Length < 8)
@@ -400,9 +400,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
         //         85	Dispense Hopper Pattern	 0 - 2 for valid hoppers, count 0 - 65000
         public void DispenseHopperPattern(int hopperNo, int count)
         {
-            // Both values are cut to one byte, so hopper numbers above 255 and counts above 255
-            // wrap, e.g. a count of 300 is sent as 44.
-            CctalkMessage request = CreateMessage(85, new byte[] { (byte)hopperNo, (byte)count });
+            // The hopper number is cut to one byte; the count (0 - 65000) goes as two bytes, low
+            // byte first, e.g. a count of 300 is sent as 44, 1.
+            CctalkMessage request = CreateMessage(85, new byte[] { (byte)hopperNo, (byte)count, (byte)(count >> 8) });
             CctalkMessage response = Connection.Send(request, _checksumHandler);
         }
         //         82	Request Coins IN by Type

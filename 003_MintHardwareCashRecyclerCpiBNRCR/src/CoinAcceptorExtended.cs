@@ -182,8 +182,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             {
                 try
                 {
-                    // Any exception in a tick is swallowed, so one failed read does not stop later
-                    // polls.
+                    // Any exception in a tick is logged while the device is initialized and does not
+                    // stop later polls.
                     try
                     {
                         var activityRegisterData = _rawDev.RequestActivityRegister();
@@ -217,8 +217,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                         }
                         CheckAvalancheDetected();
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        if (IsInitialized) Logger?.LogError(ex, "[Coin acceptor] Activity register poll error. " + ex.Message);
                     }
                 }
                 finally
@@ -336,7 +337,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             var status = true;
             while (status)
             {
-                status = _activityRegister.ProcessingMoneyIn;
+                status = _activityRegister?.ProcessingMoneyIn == true;
                 Thread.Sleep(50);
             }
         }
@@ -579,14 +580,15 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                 }
                 // A cancelled payment ends only once the singulator has stopped or no coin has
                 // arrived for 5 seconds. This lets coins that are already moving be counted.
-                // ActivityRegister is the value the poll timer last stored.
+                // ActivityRegister is the value the poll timer last stored; a null one (a malformed
+                // reply) does not count as a stopped singulator.
                 if (paymentCancellationToken.HasValue && paymentCancellationToken.Value.IsCancellationRequested
-                        && (!ActivityRegister.SingulatorRunning || (DateTime.Now - LastCoinAcceptionDate).TotalSeconds > 5))
+                        && (ActivityRegister?.SingulatorRunning == false || (DateTime.Now - LastCoinAcceptionDate).TotalSeconds > 5))
                 {
                     Logger?.LogWarning("[CR6000 Coin acceptor] Pay-in process was cancelled.");
                     break;
                 }
-                if (paymentFinishToken.IsCancellationRequested && (!ActivityRegister.SingulatorRunning || (DateTime.Now - LastCoinAcceptionDate).TotalSeconds > 5))
+                if (paymentFinishToken.IsCancellationRequested && (ActivityRegister?.SingulatorRunning == false || (DateTime.Now - LastCoinAcceptionDate).TotalSeconds > 5))
                 {
                     Logger?.LogInformation("[CR6000 Coin acceptor] Payment process finished");
                     break;
@@ -742,7 +744,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             }
             Logger.LogError($"[WaitProcessingMoneyOutStatusClear] Counter: {count}");
             Logger.LogError($"[WaitProcessingMoneyOutStatusClear] Finished");
-            return status;
+            return true;
         }
 
         /// <summary>
@@ -767,7 +769,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                 status = res.SingulatorRunning;
             }
             Logger.LogError($"[WaitSingulatorStatusClear] Finished");
-            return status;
+            return true;
         }
 
         public void CoinAudit()

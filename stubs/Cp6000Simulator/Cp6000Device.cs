@@ -231,9 +231,9 @@ namespace Cp6000Simulator
                 case 117: return BitConverter.GetBytes(_cashbox);
                 case 104: return new byte[] { 0 };
                 case 86: return new byte[4];
-                case 85:
-                    if (d.Length < 2 || Hop(d[0]) == null) return null;
-                    Dispense(d[0], d[1], "dispense pattern");
+                case 85:   // [hopper, count low byte, count high byte]
+                    if (d.Length < 3 || Hop(d[0]) == null) return null;
+                    Dispense(d[0], BitConverter.ToUInt16(d, 1), "dispense pattern");
                     return ack;
                 case 84: return BitConverter.GetBytes((short)Capacity);   // request [hopper + 2, 8]
                 default:

@@ -152,15 +152,16 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
         [Fact]
         public void Money_collection_of_one_hopper_pays_out_its_coins_and_answers()
         {
-            using var kiosk = new Kiosk(coins: true);
+            // More than 255 coins: the count goes to the hopper in two bytes.
+            using var kiosk = new Kiosk(coins: true, hoppers: "UA010A:50,UA025A:50,UA050A:400,UA100A:50,UA200A:50,UA500A:50");
             kiosk.Recycler.Init();
             var halves = kiosk.Recycler.GetMoneyStatus().Result.Status.PayoutStatus.Single(m => m.MoneyType == MoneyType.Coin && m.Value == 50);
             kiosk.Recycler.StartMoneyCollection();
 
-            var collected = kiosk.Recycler.MoneyCollection(new MoneyModel { Denomination = halves.Denomination, Count = 3, Value = 50, MoneyType = MoneyType.Coin }).Result;
+            var collected = kiosk.Recycler.MoneyCollection(new MoneyModel { Denomination = halves.Denomination, Count = 300, Value = 50, MoneyType = MoneyType.Coin }).Result;
 
             Assert.Equal(halves.Denomination, collected.PayoutEmptyingResult.NotesCounts.Single().Denomination);
-            Assert.Equal(halves.Count - 3, kiosk.Stock(MoneyType.Coin, 50));
+            Assert.Equal(halves.Count - 300, kiosk.Stock(MoneyType.Coin, 50));
         }
 
         [Fact]

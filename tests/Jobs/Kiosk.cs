@@ -26,7 +26,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
             Environment.SetEnvironmentVariable("BNR_TAKE_MS", "100");
         }
 
-        public Kiosk(bool coins, string insertedCoins = "", int maxChange = 500, int coinGapMs = 1000)
+        public Kiosk(bool coins, string insertedCoins = "", int maxChange = 500, int coinGapMs = 1000, string hoppers = "")
         {
             Environment.SetEnvironmentVariable("BNR_NOTES", null);
             Environment.SetEnvironmentVariable("BNR_STATUS", null);
@@ -34,7 +34,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
             if (coins)
             {
                 var ready = new ManualResetEventSlim();
-                _simulator = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Cp6000Simulator.dll")}\" {Port} {insertedCoins}") { RedirectStandardOutput = true, Environment = { ["CP6000_COIN_GAP_MS"] = $"{coinGapMs}" } } };
+                _simulator = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Cp6000Simulator.dll")}\" {Port} {insertedCoins}") { RedirectStandardOutput = true, Environment = { ["CP6000_COIN_GAP_MS"] = $"{coinGapMs}", ["CP6000_HOPPERS"] = hoppers } } };
                 _simulator.OutputDataReceived += (_, e) => { if (e.Data?.StartsWith("ready") == true) ready.Set(); };
                 _simulator.Start();
                 _simulator.BeginOutputReadLine();
@@ -75,6 +75,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
         /// <summary>The count in the recycler (Banknote) or hopper (Coin) of that value in minor units.</summary>
         public int Stock(MoneyType type, decimal value) =>
             Recycler.GetMoneyStatus().Result.Status.PayoutStatus.Where(m => (m.MoneyType == MoneyType.Coin) == (type == MoneyType.Coin) && m.Value == value).Sum(m => m.Count);
+
+        /// <summary>Stops (SIGSTOP) or resumes (SIGCONT) the CP6000 stand-in: a stopped one answers nothing.</summary>
+        public void PauseSimulator(bool pause) => Process.Start("kill", $"-{(pause ? "STOP" : "CONT")} {_simulator.Id}")!.WaitForExit();
 
         public void StopSimulator()
         {

@@ -4,6 +4,7 @@ using Mint.Hardware.CashRecycler.CpiBNR.CcTalkLib.Messages;
 using Mint.Hardware.CashRecycler.Entities.Enums;
 using Mint.Hardware.CashRecycler.Entities.Models;
 using Mint.Hardware.CashRecycler.Entities.Models.Responses;
+using Microsoft.Extensions.Logging;
 using Xunit;
 
 namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
@@ -14,6 +15,15 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
     /// </summary>
     public class RuleTests
     {
+        private sealed class OnLog : ILogger
+        {
+            private readonly Action<string> _log;
+            public OnLog(Action<string> log) => _log = log;
+            public IDisposable BeginScope<TState>(TState state) => null;
+            public bool IsEnabled(LogLevel logLevel) => true;
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) => _log(formatter(state, exception));
+        }
+
         [Fact]
         public void Payment_with_notes_only_starts_and_pays_change_in_notes()
         {
@@ -40,6 +50,28 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
 
             Assert.Contains("OnTransportError", kiosk.Seen);
             Assert.DoesNotContain("OnPaymentStart", kiosk.Seen);
+        }
+
+        [Fact]
+        public void Init_connects_the_coin_recycler_when_only_its_first_attempt_fails()
+        {
+            using var kiosk = new Kiosk(coins: true);
+            kiosk.PauseSimulator(true);
+            // The first attempt times out on the stopped stand-in; it is resumed before the retry.
+            kiosk.Recycler.Logger = new OnLog(m => { if (m.Contains("Error during device initializating")) { kiosk.PauseSimulator(false); Thread.Sleep(300); } });
+
+            Assert.Equal(CashRecyclerConnectionStatus.Online, kiosk.Recycler.Init());
+        }
+
+        [Fact]
+        public void A_coin_recycler_unreachable_at_Init_is_connected_on_its_next_use()
+        {
+            using var kiosk = new Kiosk(coins: true);
+            kiosk.PauseSimulator(true);
+            kiosk.Recycler.Init();
+            kiosk.PauseSimulator(false);
+
+            Assert.Equal(50, kiosk.Stock(MoneyType.Coin, 50));
         }
 
         [Fact]
@@ -114,7 +146,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
             using (var line = new ConnectionRs232 { PortName = kiosk.Port, BaudRate = 115200, RemoveEcho = true })
             {
                 line.Open();
-                line.Send(new CctalkMessage { DestAddr = 2, SourceAddr = 1, Header = 231, Data = new byte[] { 0xFF, 0xFF } }, CctalkChecksum.Instance);
+                line.Send(new CctalkMessage { DestAddr = 2, SourceAddr = 1, Header = 231, Data = new byte[] { 0xFF, 0x00 } }, CctalkChecksum.Instance);
             }
             kiosk.Recycler.Init();
             var ones = kiosk.Stock(MoneyType.Coin, 100);
