@@ -133,7 +133,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             var res = _rawDev.VerifyMoneyOut();
             if(res.UnpaidAmount > 0)
             {
-                Logger.LogWarning($"[CoinAcceptor] unpaid amound during last transaction. unpaid amount: {res.UnpaidAmount}");
+                Logger?.LogWarning($"[CoinAcceptor] unpaid amound during last transaction. unpaid amount: {res.UnpaidAmount}");
             }
             // Counters are cleared before polling starts, so the next MoneyIn and per-type reads
             // count from zero.
