@@ -571,10 +571,10 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
         }
 
         /// <summary>
-        /// An "Xfs error Illegal" failure triggers Cancel and then a recursive retry with no limit;
-        /// if the device keeps refusing, this repeats until the stack overflows.
+        /// An "Xfs error Illegal" failure triggers Cancel and then a retry, at most three times;
+        /// if the device keeps refusing, the last exception is rethrown.
         /// </summary>
-        public int Retract()
+        public int Retract(int retries = 3)
         {
             try
             {
@@ -585,11 +585,11 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
             {
                 // Matching depends on the exception message text, so a change in the library's
                 // wording disables the retry and the exception is rethrown.
-                if (ex.Message.Contains("Xfs error Illegal"))
+                if (ex.Message.Contains("Xfs error Illegal") && retries > 0)
                 {
                     logger?.LogError(ex.Message);
                     Cancel();
-                    return Retract();
+                    return Retract(retries - 1);
                 }
                 else
                 {
@@ -599,9 +599,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
         }
 
         /// <summary>
-        /// Same Cancel-and-retry rule as Retract, also with no retry limit.
+        /// Same Cancel-and-retry rule as Retract, with the same limit.
         /// </summary>
-        public int Reject()
+        public int Reject(int retries = 3)
         {
             try
             {
@@ -610,11 +610,11 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
             }
             catch (Exception ex)
             {
-                if (ex.Message.Contains("Xfs error Illegal"))
+                if (ex.Message.Contains("Xfs error Illegal") && retries > 0)
                 {
                     logger?.LogError(ex.Message);
                     Cancel();
-                    return Reject();
+                    return Reject(retries - 1);
                 }
                 else
                 {
@@ -630,10 +630,10 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
         }
 
         /// <summary>
-        /// Same Cancel-and-retry rule; a Reset that keeps failing as Illegal recurses without
-        /// bound.
+        /// Same Cancel-and-retry rule; a Reset that keeps failing as Illegal is retried at most
+        /// three times.
         /// </summary>
-        public int Reset()
+        public int Reset(int retries = 3)
         {
             try
             {
@@ -642,11 +642,11 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
             }
             catch (Exception ex)
             {
-                if (ex.Message.Contains("Xfs error Illegal"))
+                if (ex.Message.Contains("Xfs error Illegal") && retries > 0)
                 {
                     logger?.LogError(ex.Message);
                     Cancel();
-                    return Reset();
+                    return Reset(retries - 1);
                 }
                 else
                 {
@@ -658,7 +658,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
         /// <summary>
         /// Same Cancel-and-retry rule, but the method returns no result code.
         /// </summary>
-        public void ResetUsbDevice()
+        public void ResetUsbDevice(int retries = 3)
         {
             try
             {
@@ -667,11 +667,11 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
             }
             catch (Exception ex)
             {
-                if (ex.Message.Contains("Xfs error Illegal"))
+                if (ex.Message.Contains("Xfs error Illegal") && retries > 0)
                 {
                     logger?.LogError(ex.Message);
                     Cancel();
-                    ResetUsbDevice();
+                    ResetUsbDevice(retries - 1);
                 }
                 else
                 {
@@ -702,7 +702,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
         /// Waits one second before every attempt, retries included, so each Illegal failure adds a
         /// Cancel and another second.
         /// </summary>
-        public int CashInStart()
+        public int CashInStart(int retries = 3)
         {
             try
             {
@@ -713,11 +713,11 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
             }
             catch (Exception ex)
             {
-                if (ex.Message.Contains("Xfs error Illegal"))
+                if (ex.Message.Contains("Xfs error Illegal") && retries > 0)
                 {
                     logger?.LogError(ex.Message);
                     Cancel();
-                    return CashInStart();
+                    return CashInStart(retries - 1);
                 }
                 else
                 {
@@ -782,10 +782,11 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
         }
 
         /// <summary>
-        /// Retries recursively without a limit: a cash-in-active failure ends the cash-in first,
-        /// any other message containing "xfs" in any case cancels, and anything else is rethrown.
+        /// Retries recursively, at most three times: a cash-in-active failure ends the cash-in
+        /// first, any other message containing "xfs" in any case cancels, and anything else (or a
+        /// failure after the last retry) is rethrown.
         /// </summary>
-        public int Empty(string physicalName, bool toFloat)
+        public int Empty(string physicalName, bool toFloat, int retries = 3)
         {
             try
             {
@@ -798,6 +799,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
                 // Serialises the whole Bnr object into the log on every failed attempt, so
                 // repeated retries produce large log output.
                 logger?.LogInformation("[Bnr base] physicalName: " + physicalName + "; _bnr: " + JsonConvert.SerializeObject(this._bnr));
+                if (retries <= 0)
+                    throw;
                 // The "CashInActive" test is case-sensitive and runs before the case-insensitive
                 // "xfs" test, so a message matching both ends the cash-in rather than cancelling.
                 if (ex.Message.Contains("CashInActive"))
@@ -810,7 +813,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
                 // Blocks for half a second before retrying, giving the device time to settle after
                 // the end or cancel.
                 Task.Delay(500).Wait();
-                return Empty(physicalName, toFloat);
+                return Empty(physicalName, toFloat, retries - 1);
             }
         }
 

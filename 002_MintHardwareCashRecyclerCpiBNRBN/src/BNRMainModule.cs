@@ -148,6 +148,10 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			{
 				_finishedOperations.Add(operation);
 			}
+			// A completion nobody registered for also goes to _operationBuffer, which the
+			// timeout-only WaitOperationComplete compares against.
+			if (_operationPoll.ToArray().All(o => o.IdentificationId != operation.IdentificationId))
+				_operationBuffer.Add(operation);
 		}
 
 		public bool Close()
@@ -297,8 +301,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 
 		/// <summary>
 		/// A cash-in left open by a previous run would block new commands. It is cancelled, and
-		/// then CashInEndOperation closes it. That call returns true at once unless this instance
-		/// set IsCashInStarted.
+		/// then CashInEndOperation closes it; IsCashInStarted is set first, since a fresh instance
+		/// has not set it and the call would otherwise return true at once.
 		/// </summary>
 		private bool CheckCashInTransaction()
 		{
@@ -309,6 +313,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				_bnrBase.Cancel();
 				WaitOperationComplete((OperationId)_bnrBase.TransactionStatus.CurrentOperation, _bnrDefaultOperationTimeOutInMS);
 				Logger?.LogWarning("[Bnr main module] CashInEnd operation.");
+				IsCashInStarted = true;
 				bool cashInEndResult = CashInEndOperation();
 				Logger?.LogWarning($"[Bnr main module] CashInEnd operation finished : {cashInEndResult}.");
 				return cashInEndResult;
@@ -601,7 +606,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			{
 				List<DenominationBillCount> resultMoneyModel = new List<DenominationBillCount>();
 				CashUnit cashUnit = _bnrBase.CashUnit;
-				for (int i = 0; i < cashUnit.PhysicalCashUnits.Count; i++)
+				for (int i = 0; i < cashUnit.LogicalCashUnits.Count; i++)
 				{
 					int logicalCount = cashUnit.LogicalCashUnits[i].CashType.Value;
 					int billsCount = cashUnit.PhysicalCashUnits.Where(p => p.UnitId == cashUnit.LogicalCashUnits[i].UnitId).FirstOrDefault().Count;
@@ -853,6 +858,10 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 					// WaitCashInComplete.
 					if ((cancellationToken != null && cancellationToken.Value.IsCancellationRequested) || ForceStopCashReceiving)
 					{
+						// ForceStopCashReceiving is static and shared by every instance. It is
+						// cleared here, once it has ended this session, so a single stop request
+						// ends only the current session.
+						ForceStopCashReceiving = false;
 						_bnrBase.Cancel();
 						// Gives the device time to act on Cancel before the loop exits and the
 						// caller issues its next command.
@@ -891,11 +900,10 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 
 					Logger?.LogWarning("[Bnr] processing cash in operation");
 					// The order matters. The note is reported first, then the escrow is checked
-					// (which may close and reopen the cash-in), and only then the cashbox, whose
-					// Full or error state ends the session.
+					// (which may close and reopen the cash-in; a failed reopen ends the session),
+					// and only then the cashbox, whose Full or error state ends the session.
 					ProcessCashInOperation(cashOperation);
-					CheckEscrowFull(cashOperation);
-					if (!CheckCashBoxStatus())
+					if (!CheckEscrowFull(cashOperation) || !CheckCashBoxStatus())
 					{
 						break;
 					}
@@ -1003,13 +1011,13 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				var endoperation = WaitOperationComplete(result, _bnrDefaultOperationTimeOutInMS);
 				Thread.Sleep(3000);
 				var startoperation = CashInStart();
-				// CashInStart returns null when it catches a BnrXfsException whose message lacks
-				// "Xfs error", so startoperation can be null here.
-				if (startoperation.Result != BnrXfsErrorCode.Ok)
+				// CashInStart returns null when it catches a BnrXfsException it does not retry, so
+				// startoperation can be null here; that is a failed restart too.
+				if (startoperation?.Result != BnrXfsErrorCode.Ok)
 				{
 					OnError?.Invoke(new DeviceError
 					{
-						Description = $"[Bnr main module] Error during restoring cash in process. {startoperation.Result.ToString()}",
+						Description = $"[Bnr main module] Error during restoring cash in process. {startoperation?.Result.ToString()}",
 						DeviceType = Entities.Enums.DeviceType.CashReceiver,
 						ErrorType = ErrorType.Critical,
 					});
@@ -1141,7 +1149,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// CashInEndOperation uses, so start and end cannot interleave. IsCashInStarted is set once
 		/// the wait returns, whatever Result the wait reports.
 		/// </summary>
-		private BNROperation CashInStart()
+		private BNROperation CashInStart(int retries = 3)
 		{
 			try
 			{
@@ -1158,13 +1166,13 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			catch (BnrXfsException e)
 			{
 				// On an exception whose message contains "Xfs error", the device is reset and the
-				// start is retried by recursion. There is no limit on the number of retries. Any
-				// other BnrXfsException gives null.
-				if (e.Message.Contains("Xfs error"))
+				// start is retried by recursion, at most three times. After that, and for any
+				// other BnrXfsException, the result is null.
+				if (e.Message.Contains("Xfs error") && retries > 0)
 				{
 					_bnrBase.Reset();
 					Thread.Sleep(1000);
-					return CashInStart();
+					return CashInStart(retries - 1);
 				}
 				Logger?.LogError(e, "[Bnr main module] Cash in operation error. " + e.Message);
 				return null;
@@ -1242,10 +1250,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			{
 				if ((cancellationToken != null && cancellationToken.Value.IsCancellationRequested) || paymentFinishToken.IsCancellationRequested || ForceStopCashReceiving)
 				{
-					// ForceStopCashReceiving is static and shared by every instance. It is cleared
-					// here so that a single stop request ends only the current wait. Accept checks
-					// the flag before each note.
-					ForceStopCashReceiving = false;
+					// ForceStopCashReceiving stays set, so Accept sees it before the next note and
+					// ends the session.
 					Logger?.LogInformation("[Bnr main module] CashIn operation canceled.");
 					operation.Result = BnrXfsErrorCode.Cancel;
 					_bnrBase.Cancel();
@@ -1929,8 +1935,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 
 		/// <summary>
 		/// Empties each recycler in turn, allowing up to _bnrEmptyTimeoutMS for each. After a
-		/// non-Ok result it still reads CashOrder from that operation. MaxCount is fixed at 60 for
-		/// every unit.
+		/// non-Ok result it still reads CashOrder from that operation, counting 0 if there is none.
+		/// MaxCount is fixed at 60 for every unit.
 		/// </summary>
 		public List<MoneyModel> Empty(bool toFloat)
 		{
@@ -1945,7 +1951,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				{
 					Logger?.LogError("[Bnr main module] Error during empting cash recycler " + cash.PhysicalName);
 				}
-				int cashCount = bnrOperation.CashOrder.Denomination.Items.Sum(i => i.Count);
+				int cashCount = bnrOperation.CashOrder?.Denomination.Items.Sum(i => i.Count) ?? 0;
 				moneymodel.Add(new MoneyModel
 				{
 					Count = cashCount,
@@ -2009,7 +2015,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 
 		/// <summary>
 		/// Closes the device and reinitializes it, falling back to a USB reset once. It throws
-		/// DeviceTransportException if both attempts fail, and returns false on every path that
+		/// DeviceTransportException if both attempts fail, and returns true on every path that
 		/// does not throw.
 		/// </summary>
 		public bool TryRecoverDevice()
@@ -2024,7 +2030,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				if (!usbflashResult)
 					throw new DeviceTransportException("Bnr device recovery failed");
 			}
-			return false;
+			return true;
 		}
 
 		private bool UsbErrorRecovery()

@@ -11,12 +11,16 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
     public class JobTests
     {
         [Fact]
-        public void Init_connects_both_devices()
+        public void Init_connects_both_devices_and_closes_a_cash_in_left_open()
         {
             using var kiosk = new Kiosk(coins: true);
+            var bnr = new Mei.Bnr.Bnr();
+            bnr.CashInStart();
+            bnr.CashIn();
 
             Assert.Equal(CashRecyclerConnectionStatus.Online, kiosk.Recycler.Init());
             Assert.True(kiosk.Recycler.IsReady);
+            Assert.Equal(Mei.Bnr.TransactionType.None, bnr.TransactionStatus.CurrentTransaction);
         }
 
         [Fact]
@@ -182,6 +186,15 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
             Kiosk.InsertNotes("2000");
             using var again = new CancellationTokenSource(TimeSpan.FromSeconds(3));
             Assert.Single(kiosk.Recycler.MoneyUploading(again.Token).Result.InsertedMoney, m => m.Value == 2000);
+
+            // A stop request ends the notes intake: a note inserted after it stays out.
+            using var stopped = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            var third = Task.Run(() => kiosk.Recycler.MoneyUploading(stopped.Token).Result);
+            Thread.Sleep(2500);
+            BNRMainModule.BNRMainModule.ForceStopCashReceiving = true;
+            Thread.Sleep(500);
+            Kiosk.InsertNotes("1000");
+            Assert.Empty(third.Result.InsertedMoney);
         }
 
         [Fact]
@@ -196,6 +209,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
             Assert.Equal(new decimal[] { 10, 25, 50, 100, 200, 500 }, status.PayoutStatus.Where(m => m.MoneyType == MoneyType.Coin).Select(m => m.Value));
             Assert.Contains(status.CashBoxStatus, m => m.MoneyType == MoneyType.Coin);
             Assert.Contains(status, kiosk.Seen);
+            // The BNR module's own status has one entry per logical unit.
+            var units = new Mei.Bnr.Bnr().CashUnit.LogicalCashUnits;
+            Assert.Equal(units.Select(u => $"{u.CashType.Value} {u.CashType.CurrencyCode}"), new BNRMainModule.BNRMainModule(null).GetMoneyStatus().Select(m => m.Denomination));
         }
 
         [Fact]
@@ -221,6 +237,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Tests
 
             Assert.Contains("Status : OnLine", kiosk.Recycler.GetInfo().Result);
             Assert.Contains("Status : True", kiosk.Recycler.GetInfo().Result);
+            Assert.True(new BNRMainModule.BNRMainModule(null).TryRecoverDevice());
         }
 
         [Fact]
