@@ -825,9 +825,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
         {
             string info = "Cpi bnr:\n";
             info += $"\tStatus : {_bnr?.Status?.DeviceStatus}\n";
-            // This line has no trailing newline, so the device model line follows on the same
-            // line.
-            info += $"\tTransaction status : {_bnr?.TransactionStatus?.CurrentTransaction}";
+            info += $"\tTransaction status : {_bnr?.TransactionStatus?.CurrentTransaction}\n";
             info += $"\tDevice model : {_bnr?.SystemConfiguration?.BnrType}\n";
             info += $"\tCashbox Capacity: {_bnr?.SystemConfiguration?.CashboxCapacity}\n";
             info += $"\tDispenser status : {_bnr?.Status?.DispenserStatus}\n";

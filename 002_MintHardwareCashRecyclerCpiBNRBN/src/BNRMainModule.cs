@@ -835,7 +835,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// </summary>
 		private XfsCashOrder Accept(CancellationToken paymentFinishToken, CancellationToken? cancellationToken = null, bool withTimeout = true)
 		{
-			EventWaitHandle ewh = new EventWaitHandle(false, EventResetMode.AutoReset);
+			using EventWaitHandle ewh = new EventWaitHandle(false, EventResetMode.AutoReset);
 			_insertedAmount = 0;
 			_escrowEmptied = false;
 			_transactionStatus = DeviceTransactionStatus.InProgress;
@@ -1074,6 +1074,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			else
 			{
 				if (cashInOperation.CashOrder?.Denomination.Amount > 0)
+				{
+					_insertedAmount += cashInOperation.CashOrder.Denomination.Amount;
 					_onAmountAccept?.Invoke(
 						new Entities.Models.MoneyModel
 						{
@@ -1082,7 +1084,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 							Value = cashInOperation.CashOrder.Denomination.Amount,
 							MoneyType = Entities.Enums.MoneyType.Banknote,
 						}
-				);
+					);
+				}
 				// Once a note has been reported, every stored completion is discarded, so nothing
 				// from this note can be matched by the next CashIn wait.
 				lock (_bnrFinishedOperationsLocker)
@@ -1284,7 +1287,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// </summary>
 		private bool WaitOperationComplete(int timeOut)
 		{
-			EventWaitHandle ewh = new EventWaitHandle(false, EventResetMode.AutoReset);
+			using EventWaitHandle ewh = new EventWaitHandle(false, EventResetMode.AutoReset);
 			List<BNROperation> tmp = new List<BNROperation>(_operationBuffer);
 			ewh.WaitOne(timeOut);
 			if (_operationBuffer.Count > tmp.Count)
@@ -1326,7 +1329,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// </summary>
 		private BNROperation WaitOperationComplete(OperationId operationId, int timeOut)
 		{
-			EventWaitHandle ewh = new EventWaitHandle(false, EventResetMode.AutoReset);
+			using EventWaitHandle ewh = new EventWaitHandle(false, EventResetMode.AutoReset);
 			BNROperation operation = new BNROperation { OperationId = operationId, };
 			_operationPoll.Add(operation);
 			Stopwatch sw = Stopwatch.StartNew();
@@ -1338,7 +1341,6 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				Thread.Sleep(10);
 			}
 			Logger?.LogInformation("[Bnr main module] Operation finished.");
-			ewh.Dispose();
 			return operation;
 		}
 
@@ -1441,7 +1443,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// </summary>
 		public int DispenseAmount(int amount, CancellationToken cancellationToken)
 		{
-			EventWaitHandle ewh = new EventWaitHandle(false, EventResetMode.AutoReset);
+			using EventWaitHandle ewh = new EventWaitHandle(false, EventResetMode.AutoReset);
 			if (!Denominate(amount, ewh))
 			{
 				Logger?.LogError("[Bnr main module] DispenseAmount - Cannot denominate requested amount");
@@ -1997,12 +1999,13 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// <summary>
 		/// Greedy change over the recycler denominations, largest first. It does not check how many
 		/// notes each unit holds. With values 5000, 2000 and 1000 and an amount of 7500: one 5000
-		/// leaves 2500, one 2000 leaves 500, and 1000 does not fit, so the result is 7000.
+		/// leaves 2500, one 2000 leaves 500, and 1000 does not fit, so the result is 7000. If the
+		/// cash units cannot be read, the result is 0.
 		/// </summary>
 		public int GetChange(int amount)
 		{
 			int paymentAmount = amount;
-			var list = GetPayoutInfo().OrderByDescending(p => p.Value);
+			var list = (GetPayoutInfo() ?? Enumerable.Empty<BnrCashModel>()).OrderByDescending(p => p.Value);
 			foreach (var item in list)
 			{
 				int cashAmount = paymentAmount / item.Value;
