@@ -48,7 +48,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
         private MoneyUploadingResponse              _moneyUploadingResponse = null;
         private Guid                                _transactionId;
         private static bool                         _isDispenseInProgress = default;
-        private int                                 _counter              = 0;
+        private int                                 _transactionStatusPollCount = 0;
 
 
         public ILogger Logger { get; set; }
@@ -1587,7 +1587,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
 
             // The wait cannot hang forever. After more than 10 polls the BNR status is reset if it
             // is not idle, and after more than 15 polls the wait ends whatever the status.
-            if (_counter > 10 && _bnrMainModule.TransactionStatus != DeviceTransactionStatus.Idle)
+            if (_transactionStatusPollCount > 10 && _bnrMainModule.TransactionStatus != DeviceTransactionStatus.Idle)
             {
                 Logger?.LogInformation("[CPI_BNR] ResetTransactionStatus started");
 
@@ -1596,18 +1596,18 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
 
                 Logger?.LogInformation("[CPI_BNR] ResetDevice started");
                 Logger?.LogInformation("[CPI_BNR] ResetDevice finished");
-                _counter = 0;
+                _transactionStatusPollCount = 0;
                 return true;
             }
-            if (result && _bnrMainModule.TransactionStatus == DeviceTransactionStatus.Idle || _counter > 15)
+            if (result && _bnrMainModule.TransactionStatus == DeviceTransactionStatus.Idle || _transactionStatusPollCount > 15)
             {
                 _bnrMainModule.ResetTransactionStatus();
-                _counter = 0;
+                _transactionStatusPollCount = 0;
                 return true;
             }
 
-            Logger?.LogInformation($"[CPI_BNR] Counter: {_counter}");
-            _counter++;
+            Logger?.LogInformation($"[CPI_BNR] Counter: {_transactionStatusPollCount}");
+            _transactionStatusPollCount++;
             return false;
         }
 
