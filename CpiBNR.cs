@@ -555,20 +555,20 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             var coinAmount = totalAmount - banknotesAmount;
             Logger?.LogInformation($"[CpiBNR] Rest coin amount : {coinAmount}");
             var payoutCancellationTokenSource = new CancellationTokenSource();
-            var paymentCancellationToken = payoutCancellationTokenSource.Token;
+            var payoutCancellationToken = payoutCancellationTokenSource.Token;
             if (banknotesAmount > 0)
-                _bnrMainModule.DispenseAmount(banknotesAmount, paymentCancellationToken);
+                _bnrMainModule.DispenseAmount(banknotesAmount, payoutCancellationToken);
             
             if (!UseCoinRecycler)
                 return;
             if (coinAmount > 0)
             {
-                var canceledMoneyOutModel = _cp60000CoinRecycler?.DispenseAmount(coinAmount);
+                var coinPayoutResult = _cp60000CoinRecycler?.DispenseAmount(coinAmount);
                 // If no coin recycler was created, the null-conditional call returns null and this
                 // member access throws.
-                if (canceledMoneyOutModel.UnpaidAmount != 0)
+                if (coinPayoutResult.UnpaidAmount != 0)
                 {
-                    Logger?.LogInformation($"[CpiBNR] Error during dispensing change. Paid - {canceledMoneyOutModel.PaidAmount}, unpaid - {canceledMoneyOutModel.UnpaidAmount}.");
+                    Logger?.LogInformation($"[CpiBNR] Error during dispensing change. Paid - {coinPayoutResult.PaidAmount}, unpaid - {coinPayoutResult.UnpaidAmount}.");
                     return;
                 }
             }  
@@ -875,14 +875,14 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             if (coinRemainingAmount > 0 && UseCoinRecycler)
             {
                 Logger?.LogInformation("[CpiBNR] Start DispenseAmount coins.");
-                var canceledMoneyOutModel = _cp60000CoinRecycler?.DispenseAmount(coinRemainingAmount);
+                var coinPayoutResult = _cp60000CoinRecycler?.DispenseAmount(coinRemainingAmount);
                 Logger?.LogInformation("[CpiBNR] End DispenseAmount coins.");
-                if (canceledMoneyOutModel?.PaidAmount != null)
+                if (coinPayoutResult?.PaidAmount != null)
                 {
-                    paidAmount = paidAmount + (int)canceledMoneyOutModel?.PaidAmount;
-                    if (canceledMoneyOutModel.UnpaidAmount != 0)
+                    paidAmount = paidAmount + (int)coinPayoutResult?.PaidAmount;
+                    if (coinPayoutResult.UnpaidAmount != 0)
                     {
-                        Logger?.LogInformation($"[CpiBNR] Error during dispensing change. Paid - {canceledMoneyOutModel.PaidAmount}, unpaid - {canceledMoneyOutModel.UnpaidAmount}.");
+                        Logger?.LogInformation($"[CpiBNR] Error during dispensing change. Paid - {coinPayoutResult.PaidAmount}, unpaid - {coinPayoutResult.UnpaidAmount}.");
                     }
                 }
                 Logger?.LogInformation("[CpiBNR] Action invoking");
