@@ -977,7 +977,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                 Actions?.OnResponse?.Invoke(new PayoutResponse()
                 {
                     IsComplete = true,
-                    PayoutAmount = (decimal)moneyModel.Count * moneyModel.Value / 100,
+                    PayoutAmount = moneyModel.Count * moneyModel.Value / 100,
                     PayoutType = PayoutType.Common,
                     TransactionId = _transactionId
                 });
@@ -993,7 +993,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                     Actions?.OnResponse?.Invoke(new PayoutResponse()
                     {
                         IsComplete = true,
-                        PayoutAmount = (decimal)payoutResult.Count * payoutResult.Value / 100,
+                        PayoutAmount = payoutResult.Count * payoutResult.Value / 100,
                         PayoutType = PayoutType.Common,
                         TransactionId = _transactionId
                     });
@@ -1494,7 +1494,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                 var count = (int)Math.Ceiling(maxChangeAmount / nominalOne.Value) -1;
                 nominalsSet.Add(new MoneyModel()
                 {
-                    Count = (int)count,
+                    Count = count,
                     Denomination = nominalOne.Denomination,
                     MoneyType = nominalOne.MoneyType,
                     Value = nominalOne.Value
@@ -1505,7 +1505,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                     var countTwo = (int)Math.Ceiling(maxChangeAmount / nominalTwo.Value) -1;
                     nominalsSet.Add(new MoneyModel()
                     {
-                        Count = (int)countTwo,
+                        Count = countTwo,
                         Denomination = nominalTwo.Denomination,
                         MoneyType = nominalTwo.MoneyType,
                         Value = nominalTwo.Value
@@ -1700,7 +1700,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             var response = new PayoutResponse()
             {
                 IsComplete = true,
-                PayoutAmount = (decimal)moneyModel.Count * moneyModel.Value / Multiplier,
+                PayoutAmount = moneyModel.Count * moneyModel.Value / Multiplier,
                 PayoutType = PayoutType.Common,
                 TransactionId = _transactionId
             };
