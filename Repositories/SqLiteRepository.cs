@@ -72,8 +72,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Repositories
                 await connection.OpenAsync();
 
                 // Returns default(TModel) when the query yields no rows.
-                var row =  await connection.QueryFirstOrDefaultAsync<TModel>(query, parameters);
-                return row;
+                return await connection.QueryFirstOrDefaultAsync<TModel>(query, parameters);
             }
         }
         public async Task<IEnumerable<TModel>> GetManyAsync<TModel>(string query,
@@ -85,9 +84,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Repositories
 
                 // Dapper buffers the rows by default, so the result stays readable after the
                 // connection is disposed.
-                var row = await connection.QueryAsync<TModel>(query, parameters);
-
-                return row;
+                return await connection.QueryAsync<TModel>(query, parameters);
             }
         }
         public async Task<int> ExecuteNonQueryAsync(string query, object parameters = null)
@@ -96,9 +93,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.Repositories
             {
                 await connection.OpenAsync();
 
-                var row = await connection.ExecuteAsync(query, parameters);
-
-                return row;
+                return await connection.ExecuteAsync(query, parameters);
             }
         }
 
