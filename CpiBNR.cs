@@ -1436,8 +1436,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
         private List<MoneyModel> GetPayoutNominals()
         {
             Logger?.LogTrace("[Cpi bnr] GetPayoutNominals");
-            var payoutInfo = GetPayoutInfo();
-            return payoutInfo?.PayoutInfo;
+            return GetPayoutInfo()?.PayoutInfo;
         }
 
         private PayoutInfoResponse GetPayoutInfo()
