@@ -756,7 +756,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                     TransactionId = _transactionId  
                 });
                 Logger?.LogWarning("[Cpi bnr] No money was accepted.");
-                var bnrResult = _bnrMainModule.CashInEndOperation();
+                _bnrMainModule.CashInEndOperation();
             }
             else
             {
@@ -777,7 +777,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                 if (_bnrMainModule.IsEscrowEmptied)
                 {
                     Logger?.LogWarning("[Cpi bnr] bnr escrow was emptied. Trying to dispense change from recyclers");
-                    var result = _bnrMainModule.CashInEndOperation();
+                    _bnrMainModule.CashInEndOperation();
                     var rest = (int)(_cashAccepted + _coinAccepted);
                     _paymentCancellationTokenSource = new CancellationTokenSource();
                     DispenseRest(rest, PayoutType.EmptyEscrowRollback);
@@ -790,7 +790,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                     // coins, plus the BNR payout when a coin recycler is in use.
                     var bnrRollBackResult = _bnrMainModule.TransactionRollback();
                     bnrRollBackResult.TransactionId = _transactionId;
-                    var bnrResult = _bnrMainModule.CashInEndOperation();
+                    _bnrMainModule.CashInEndOperation();
                     Logger?.LogWarning($"[Cpi bnr] BNR payout amount: {bnrRollBackResult.PayoutAmount}");
                     bnrRollBackResult.InsertedMoney = moneyIn;
                     Actions.OnResponse?.Invoke(bnrRollBackResult);
@@ -997,7 +997,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
                         PayoutType = PayoutType.Common,
                         TransactionId = _transactionId
                     });
-                    var cashboxValue = _cp60000CoinRecycler.RequestCashboxValue();
+                    _cp60000CoinRecycler.RequestCashboxValue();
                     response = new MoneyCollectingResponse()
                     {
                         PayoutEmptyingResult = new PayoutEmptyingResult
@@ -1100,7 +1100,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             {
                 var result = _bnrMainModule.Empty(emptyToFloatPoint);
 
-                var cashboxContent = _bnrMainModule.GetCashboxContent();
+                _bnrMainModule.GetCashboxContent();
                 return result;
             }
             catch(Exception ex)
@@ -1525,7 +1525,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
         {
             Logger?.LogInformation("[Cpi] Closing devices.");
             Logger?.LogInformation("[Cpi] Closing devices.");
-            var cpiClosed = CloseBnrDevice();
+            CloseBnrDevice();
             _bnrMainModule = null;
             if (UseCoinRecycler)
             {
@@ -1776,7 +1776,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
         private void CoinUploadingRequest(MoneyModel moneyModel, MoneyModel updatedModel)
         {
             Logger?.LogWarning("[Cpi] Updating hopper content " + moneyModel.Denomination);
-            var updateHopperResult = _cp60000CoinRecycler.UpdateHopperValue(moneyModel);
+            _cp60000CoinRecycler.UpdateHopperValue(moneyModel);
             Logger?.LogWarning($"[Cpi] Updating money uploading model with data :  {updatedModel.Denomination}, count - {updatedModel.Count}");
             _moneyUploadingResponse.InsertedMoney.Add(updatedModel);
             SendCashInResponseResponse(moneyModel);
