@@ -1707,7 +1707,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             Actions?.OnResponse?.Invoke(response);
         }
 
-        private void SendCashInResponseResponse(MoneyModel moneyModel)
+        private void SendCashInResponse(MoneyModel moneyModel)
         {
             var response = new CashInResponse()
             {
@@ -1779,7 +1779,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR
             _cp60000CoinRecycler.UpdateHopperValue(moneyModel);
             Logger?.LogWarning($"[Cpi] Updating money uploading model with data :  {updatedModel.Denomination}, count - {updatedModel.Count}");
             _moneyUploadingResponse.InsertedMoney.Add(updatedModel);
-            SendCashInResponseResponse(moneyModel);
+            SendCashInResponse(moneyModel);
         }
 
         private void ResetLoadedContent(uint value)
