@@ -484,7 +484,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 					}
 					break;
 				case Module.Recycler.StatusOverview recycler:
-					DecodeRecyclerModuleErrors((Module.Recycler.StatusOverview)module);
+					DecodeRecyclerModuleErrors(recycler);
 					if (recycler.BillTransportStatus != BillTransportStatus.Ok)
 					{
 						OnError?.Invoke(new DeviceError
@@ -497,7 +497,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 					}
 					break;
 				case Module.Spine.StatusOverview spine:
-					DecodeSpineModuleErrors((Module.Spine.StatusOverview)module);
+					DecodeSpineModuleErrors(spine);
 					if (spine.BillTransportStatus != BillTransportStatus.Ok)
 					{
 						OnError?.Invoke(new DeviceError
