@@ -1288,13 +1288,13 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		private bool WaitOperationComplete(int timeOut)
 		{
 			using EventWaitHandle ewh = new EventWaitHandle(false, EventResetMode.AutoReset);
-			List<BNROperation> tmp = new List<BNROperation>(_operationBuffer);
+			List<BNROperation> bufferedBefore = new List<BNROperation>(_operationBuffer);
 			ewh.WaitOne(timeOut);
-			if (_operationBuffer.Count > tmp.Count)
+			if (_operationBuffer.Count > bufferedBefore.Count)
 			{
-				List<BNROperation> data = _operationBuffer.Where(x => !tmp.Contains(x)).ToList();
-				var obj = data.FirstOrDefault();
-				return obj != null && obj.Result == BnrXfsErrorCode.Ok;
+				List<BNROperation> newOperations = _operationBuffer.Where(x => !bufferedBefore.Contains(x)).ToList();
+				var newOperation = newOperations.FirstOrDefault();
+				return newOperation != null && newOperation.Result == BnrXfsErrorCode.Ok;
 			}
 			return false;
 		}
@@ -1351,16 +1351,16 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// </summary>
 		private bool CheckOperationBuffer(BNROperation operation)
 		{
-			BNROperation operation2;
+			BNROperation finishedOperation;
 			lock (_bnrFinishedOperationsLocker)
 			{
-				operation2 = _finishedOperations.FirstOrDefault(o => o.IdentificationId == operation.IdentificationId);
+				finishedOperation = _finishedOperations.FirstOrDefault(o => o.IdentificationId == operation.IdentificationId);
 			}
-			if (operation2 != null)
+			if (finishedOperation != null)
 			{
-				Logger?.LogInformation(string.Format("[Bnr main module] Taking operation form operation buffer. {0} {1}. Current operation : {2}, {3}", operation2.IdentificationId, operation.OperationId.ToString(), operation.IdentificationId, operation.OperationId.ToString()));
-				operation.Update(operation2);
-				RemoveFinishedOperations(operation2);
+				Logger?.LogInformation(string.Format("[Bnr main module] Taking operation form operation buffer. {0} {1}. Current operation : {2}, {3}", finishedOperation.IdentificationId, operation.OperationId.ToString(), operation.IdentificationId, operation.OperationId.ToString()));
+				operation.Update(finishedOperation);
+				RemoveFinishedOperations(finishedOperation);
 				return true;
 			}
 			return false;
@@ -1368,16 +1368,16 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 
 		private bool CheckOperationBufferByTransactionType(BNROperation operation)
 		{
-			BNROperation operation2;
+			BNROperation finishedOperation;
 			lock (_bnrFinishedOperationsLocker)
 			{
-				operation2 = _finishedOperations.ToList().FirstOrDefault(o => o.OperationId == operation.OperationId);
+				finishedOperation = _finishedOperations.ToList().FirstOrDefault(o => o.OperationId == operation.OperationId);
 			}
-			if (operation2 != null)
+			if (finishedOperation != null)
 			{
-				Logger?.LogInformation(string.Format("[Bnr main module] Taking operation form operation buffer. {0} {1}. Current operation : {2}, {3}", operation2.IdentificationId, operation.OperationId.ToString(), operation.IdentificationId, operation.OperationId.ToString()));
-				operation.Update(operation2);
-				RemoveFinishedOperations(operation2);
+				Logger?.LogInformation(string.Format("[Bnr main module] Taking operation form operation buffer. {0} {1}. Current operation : {2}, {3}", finishedOperation.IdentificationId, operation.OperationId.ToString(), operation.IdentificationId, operation.OperationId.ToString()));
+				operation.Update(finishedOperation);
+				RemoveFinishedOperations(finishedOperation);
 				return true;
 			}
 			return false;
@@ -1388,29 +1388,29 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// entries belong to commands nobody is waiting for any more and must not satisfy a later
 		/// wait. For example, matching id 7 while ids 3 and 5 are still listed removes all three.
 		/// </summary>
-		private void RemoveFinishedOperations(BNROperation operationBuff)
+		private void RemoveFinishedOperations(BNROperation finishedOperation)
 		{
-			Logger?.LogWarning(string.Format("[Bnr main module] Removing finished operation : {0}, {1}, {2}", operationBuff.IdentificationId, operationBuff.OperationId.ToString(), operationBuff.Result.ToString()));
+			Logger?.LogWarning(string.Format("[Bnr main module] Removing finished operation : {0}, {1}, {2}", finishedOperation.IdentificationId, finishedOperation.OperationId.ToString(), finishedOperation.Result.ToString()));
 			lock (_bnrFinishedOperationsLocker)
 			{
-				_finishedOperations.Remove(operationBuff);
+				_finishedOperations.Remove(finishedOperation);
 			}
 
-			List<BNROperation> data;
+			List<BNROperation> olderOperations;
 			lock (_bnrFinishedOperationsLocker)
 			{
 				// The list is copied under the lock, and each removal below takes the lock again.
 				// That way the device callback thread can add completions between removals without
 				// the list being modified during enumeration.
-				data = _finishedOperations.ToList().Where(o => o.IdentificationId < operationBuff.IdentificationId).ToList();
+				olderOperations = _finishedOperations.ToList().Where(o => o.IdentificationId < finishedOperation.IdentificationId).ToList();
 			}
-			if (data == null)
+			if (olderOperations == null)
 			{
-				_logger?.LogInformation($"[BNRMainModule] RemoveFinishedOperations, empty list for {operationBuff.IdentificationId} operation id");
+				_logger?.LogInformation($"[BNRMainModule] RemoveFinishedOperations, empty list for {finishedOperation.IdentificationId} operation id");
 				return;
 			}
 
-			foreach (var item in data)
+			foreach (var item in olderOperations)
 			{
 				Logger?.LogWarning(string.Format("[Bnr main module] Removing finished operation : {0}, {1}, {2}", item.IdentificationId, item.OperationId.ToString(), item.Result.ToString()));
 				lock (_bnrFinishedOperationsLocker)
