@@ -322,12 +322,12 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				return true;
 		}
 
-		private BNROperation GetOperationById(int operationId)
+		private BNROperation GetOperationById(int identificationId)
 		{
 			BNROperation operation;
 			lock (_bnrFinishedOperationsLocker)
 			{
-				operation = _finishedOperations.FirstOrDefault(o => o.IdentificationId == operationId);
+				operation = _finishedOperations.FirstOrDefault(o => o.IdentificationId == identificationId);
 			}
 			return operation;
 		}
@@ -1244,9 +1244,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// or on a completion for this id. When it is true, it throws TimeoutException after
 		/// _bnrDefaultCashInOperationTimeOutInMS (60 s).
 		/// </summary>
-		private BNROperation WaitCashInComplete(int operationId, CancellationToken paymentFinishToken, CancellationToken? cancellationToken, bool withTimeout)
+		private BNROperation WaitCashInComplete(int identificationId, CancellationToken paymentFinishToken, CancellationToken? cancellationToken, bool withTimeout)
 		{
-			BNROperation operation = new BNROperation(operationId);
+			BNROperation operation = new BNROperation(identificationId);
 			_operationPoll.Add(operation);
 			var sw = Stopwatch.StartNew();
 			while (!withTimeout || sw.ElapsedMilliseconds < _bnrDefaultCashInOperationTimeOutInMS)
@@ -1272,9 +1272,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			throw new TimeoutException("[Bnr main module] CashIn operation timed out.");
 		}
 
-		private BNROperation WaitOperationComplete(int operationId, EventWaitHandle ewh)
+		private BNROperation WaitOperationComplete(int identificationId, EventWaitHandle ewh)
 		{
-			BNROperation operation = new BNROperation(operationId, ewh);
+			BNROperation operation = new BNROperation(identificationId, ewh);
 			_operationPoll.Add(operation);
 			ewh.WaitOne(_bnrDefaultOperationTimeOutInMS);
 			return operation;
@@ -1306,12 +1306,12 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// the object comes back without any device result copied into it, so callers that compare
 		/// Result against Ok treat a timeout as a failure.
 		/// </summary>
-		private BNROperation WaitOperationComplete(int operationId, int timeOut)
+		private BNROperation WaitOperationComplete(int identificationId, int timeOut)
 		{
-			BNROperation operation = new BNROperation(operationId);
+			BNROperation operation = new BNROperation(identificationId);
 			_operationPoll.Add(operation);
 			Stopwatch sw = Stopwatch.StartNew();
-			Logger?.LogWarning($"[Bnr main module] Entering operation complete loop for operation {operationId}");
+			Logger?.LogWarning($"[Bnr main module] Entering operation complete loop for operation {identificationId}");
 			while (sw.ElapsedMilliseconds < timeOut)
 			{
 				if (CheckOperationBuffer(operation))
@@ -1947,8 +1947,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			foreach (LogicalCashUnit cash in resultList)
 			{
 				Logger?.LogInformation($"[Bnr main module] Emptying {cash.PhysicalName}, {cash.Count}");
-				int task = _bnrBase.Empty(cash.PhysicalName, toFloat: toFloat);
-				BNROperation bnrOperation = WaitOperationComplete(task, _bnrEmptyTimeoutMS);
+				int identificationId = _bnrBase.Empty(cash.PhysicalName, toFloat: toFloat);
+				BNROperation bnrOperation = WaitOperationComplete(identificationId, _bnrEmptyTimeoutMS);
 				if (bnrOperation.Result != BnrXfsErrorCode.Ok)
 				{
 					Logger?.LogError("[Bnr main module] Error during empting cash recycler " + cash.PhysicalName);
@@ -2173,8 +2173,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// </summary>
 		public MoneyModel EmptyRecycler(LogicalCashUnit recycler, bool toFloat)
 		{
-			int task = _bnrBase.Empty(recycler.PhysicalName, toFloat: toFloat);
-			BNROperation bnrOperation = WaitOperationComplete(task, _bnrDefaultCashInOperationTimeOutInMS);
+			int identificationId = _bnrBase.Empty(recycler.PhysicalName, toFloat: toFloat);
+			BNROperation bnrOperation = WaitOperationComplete(identificationId, _bnrDefaultCashInOperationTimeOutInMS);
 			if (bnrOperation.Result != BnrXfsErrorCode.Ok)
 			{
 				Logger?.LogError("[Bnr main module] Error during empting recycler " + recycler.PhysicalName);
