@@ -182,8 +182,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		public string GetDeviceInfo()
 		{
 			Logger?.LogInformation("[Bnr main module] Get device info.");
-			string msg = _bnrBase.GetDeviceInfo();
-			return msg;
+			return _bnrBase.GetDeviceInfo();
 		}
 
 		public DeviceStatus? GetStatus()
@@ -824,7 +823,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 
 		public void AcceptAmount(CancellationToken paymentFinishToken, CancellationToken cancellationToken)
 		{
-			XfsCashOrder _cashOrder = Accept(paymentFinishToken, cancellationToken, false);
+			Accept(paymentFinishToken, cancellationToken, false);
 		}
 
 		/// <summary>
@@ -1910,15 +1909,13 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				: _bnrBase.CashUnit.LogicalCashUnits.Where(u => u.CuKind == CashUnitKind.Recycler).ToList();
 			Logger?.LogInformation($"[GetPayoutInfo] cashUnit is null {cashUnit == null}");
 			Logger?.LogError("GET PAYOUT INFO ERROR!!!!!!");
-			var resultPayoutCash = new List<BnrCashModel>();
-			IEnumerable<BnrCashModel> cashList = list.Select(m => new BnrCashModel()
+			return list.Select(m => new BnrCashModel()
 			{
 				Count = m.Count,
 				Currency = m.CashType.CurrencyCode,
 				Value = m.CashType.Value,
 				Variant = m.CashType.Variant
 			});
-			return cashList;
 		}
 
 		public DeviceTransactionStatus TransactionStatus
@@ -1985,7 +1982,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			// Denomination text is in whole units, so Value 20000 gives "200 UAH". MaxCount is
 			// fixed at 600.
 			IEnumerable<LogicalCashUnit> cashbox = _bnrBase.CashUnit.LogicalCashUnits.Where(l => l.CuKind == CashUnitKind.CashBox);
-			var result = cashbox.Select(unit => new MoneyModel
+			return cashbox.Select(unit => new MoneyModel
 			{
 				Count = unit.Count,
 				Denomination = String.Join(" ", unit.CashType.Value / _multiplier, unit.CashType.CurrencyCode),
@@ -1993,7 +1990,6 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				Value = unit.CashType.Value,
 				MoneyType = Entities.Enums.MoneyType.Banknote
 			}).ToList();
-			return result;
 		}
 
 		/// <summary>
@@ -2012,8 +2008,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				if (cashAmount <= 0) continue;
 				paymentAmount -= item.Value * cashAmount;
 			}
-			int realAmount = amount - paymentAmount;
-			return realAmount;
+			return amount - paymentAmount;
 		}
 
 		/// <summary>
