@@ -340,8 +340,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			Stopwatch sw = Stopwatch.StartNew();
 			while (sw.ElapsedMilliseconds < timeout)
 			{
-				var t = _bnrBase.TransactionStatus;
-				if (t.CashAtBezel)
+				var transactionStatus = _bnrBase.TransactionStatus;
+				if (transactionStatus.CashAtBezel)
 				{
 					Thread.Sleep(10);
 				}
@@ -607,9 +607,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				CashUnit cashUnit = _bnrBase.CashUnit;
 				for (int i = 0; i < cashUnit.LogicalCashUnits.Count; i++)
 				{
-					int logicalCount = cashUnit.LogicalCashUnits[i].CashType.Value;
+					int denominationValue = cashUnit.LogicalCashUnits[i].CashType.Value;
 					int billsCount = cashUnit.PhysicalCashUnits.Where(p => p.UnitId == cashUnit.LogicalCashUnits[i].UnitId).FirstOrDefault().Count;
-					resultMoneyModel.Add(new DenominationBillCount { Count = billsCount, Denomination = String.Join(" ", logicalCount.ToString(), cashUnit.LogicalCashUnits[i].CashType.CurrencyCode) });
+					resultMoneyModel.Add(new DenominationBillCount { Count = billsCount, Denomination = String.Join(" ", denominationValue.ToString(), cashUnit.LogicalCashUnits[i].CashType.CurrencyCode) });
 				}
 				moneymodel = resultMoneyModel;
 			}
@@ -2004,9 +2004,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			var list = (GetPayoutInfo() ?? Enumerable.Empty<BnrCashModel>()).OrderByDescending(p => p.Value);
 			foreach (var item in list)
 			{
-				int cashAmount = paymentAmount / item.Value;
-				if (cashAmount <= 0) continue;
-				paymentAmount -= item.Value * cashAmount;
+				int noteCount = paymentAmount / item.Value;
+				if (noteCount <= 0) continue;
+				paymentAmount -= item.Value * noteCount;
 			}
 			return amount - paymentAmount;
 		}
@@ -2024,8 +2024,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			Logger?.LogWarning($"[Bnr main module] Device reinitialization status : {initializationResult}.");
 			if (!initializationResult)
 			{
-				bool usbflashResult = UsbErrorRecovery();
-				if (!usbflashResult)
+				bool usbRecoveryResult = UsbErrorRecovery();
+				if (!usbRecoveryResult)
 					throw new DeviceTransportException("Bnr device recovery failed");
 			}
 			return true;
@@ -2091,8 +2091,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 
 		public IEnumerable<MoneyModel> GetPayoutInfoMoneyModel(bool useLoader)
 		{
-			var recycleMoneyModel = GetRecycleUnits();
-			var res = recycleMoneyModel.Select(unit => new MoneyModel
+			var recycleUnits = GetRecycleUnits();
+			var res = recycleUnits.Select(unit => new MoneyModel
 			{
 				Count = unit.Count,
 				Denomination = String.Join(" ", unit.CashType.Value / _multiplier, unit.CashType.CurrencyCode),
@@ -2117,10 +2117,10 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 
 		public int RequestLoaderContent()
 		{
-			LogicalCashUnit logicalCashUnits = _bnrBase.CashUnit.LogicalCashUnits.FirstOrDefault(u => u.CuKind == CashUnitKind.Loader);
-			if (logicalCashUnits != null)
+			LogicalCashUnit loaderUnit = _bnrBase.CashUnit.LogicalCashUnits.FirstOrDefault(u => u.CuKind == CashUnitKind.Loader);
+			if (loaderUnit != null)
 			{
-				return logicalCashUnits.Count;
+				return loaderUnit.Count;
 			}
 			else
 				return 0;
