@@ -63,7 +63,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		private static readonly object _bnrFinishedOperationsLocker = new object();
 		private int _insertedAmount = 0;
 		private int _overdue = 0;
-		private List<BNROperation> _operationPoll = new List<BNROperation>();
+		private List<BNROperation> _registeredOperations = new List<BNROperation>();
 		private List<BNROperation> _operationBuffer = new List<BNROperation>();
 		private List<BNROperation> _finishedOperations = new List<BNROperation>();
 		/// <summary>
@@ -150,7 +150,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			}
 			// A completion nobody registered for also goes to _operationBuffer, which the
 			// timeout-only WaitOperationComplete compares against.
-			if (_operationPoll.ToArray().All(o => o.IdentificationId != operation.IdentificationId))
+			if (_registeredOperations.ToArray().All(o => o.IdentificationId != operation.IdentificationId))
 				_operationBuffer.Add(operation);
 		}
 
@@ -1246,7 +1246,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		private BNROperation WaitCashInComplete(int identificationId, CancellationToken paymentFinishToken, CancellationToken? cancellationToken, bool withTimeout)
 		{
 			BNROperation operation = new BNROperation(identificationId);
-			_operationPoll.Add(operation);
+			_registeredOperations.Add(operation);
 			var sw = Stopwatch.StartNew();
 			while (!withTimeout || sw.ElapsedMilliseconds < _bnrDefaultCashInOperationTimeOutInMS)
 			{
@@ -1274,7 +1274,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		private BNROperation WaitOperationComplete(int identificationId, EventWaitHandle ewh)
 		{
 			BNROperation operation = new BNROperation(identificationId, ewh);
-			_operationPoll.Add(operation);
+			_registeredOperations.Add(operation);
 			ewh.WaitOne(_bnrDefaultOperationTimeOutInMS);
 			return operation;
 		}
@@ -1308,7 +1308,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		private BNROperation WaitOperationComplete(int identificationId, int timeOut)
 		{
 			BNROperation operation = new BNROperation(identificationId);
-			_operationPoll.Add(operation);
+			_registeredOperations.Add(operation);
 			Stopwatch sw = Stopwatch.StartNew();
 			Logger?.LogWarning($"[Bnr main module] Entering operation complete loop for operation {identificationId}");
 			while (sw.ElapsedMilliseconds < timeOut)
@@ -1330,7 +1330,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		{
 			using EventWaitHandle ewh = new EventWaitHandle(false, EventResetMode.AutoReset);
 			BNROperation operation = new BNROperation { OperationId = operationId, };
-			_operationPoll.Add(operation);
+			_registeredOperations.Add(operation);
 			Stopwatch sw = Stopwatch.StartNew();
 			Logger?.LogWarning("[Bnr main module] Entering operation complete loop");
 			while (sw.ElapsedMilliseconds < timeOut)
@@ -1769,14 +1769,14 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		}
 
 		/// <summary>
-		/// Device completion callback. A completion whose id is not in _operationPoll is still
+		/// Device completion callback. A completion whose id is not in _registeredOperations is still
 		/// recorded and also placed in _operationBuffer, which is what the timeout-only
 		/// WaitOperationComplete compares against. Every completion, known or not, ends up in
 		/// _finishedOperations, where the waiting methods pick it up.
 		/// </summary>
 		private void Bnr_OperationCompletedEvent(int identificationId, OperationId operationId, BnrXfsErrorCode result, BnrXfsErrorCode extendedResult, object Data)
 		{
-			BNROperation operation = _operationPoll.FirstOrDefault(o => o.IdentificationId == identificationId);
+			BNROperation operation = _registeredOperations.FirstOrDefault(o => o.IdentificationId == identificationId);
 			if (operation == null)
 			{
 				Logger?.LogError("Unknown operation...");
