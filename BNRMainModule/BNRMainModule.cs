@@ -63,7 +63,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		private static readonly object _bnrFinishedOperationsLocker = new object();
 		private int _insertedAmount = 0;
 		private int _overdue = 0;
-		private List<BNROperation> _operationPoll = new List<BNROperation>();
+		private List<BNROperation> _registeredOperations = new List<BNROperation>();
 		private List<BNROperation> _operationBuffer = new List<BNROperation>();
 		private List<BNROperation> _finishedOperations = new List<BNROperation>();
 		/// <summary>
@@ -150,7 +150,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			}
 			// A completion nobody registered for also goes to _operationBuffer, which the
 			// timeout-only WaitOperationComplete compares against.
-			if (_operationPoll.ToArray().All(o => o.IdentificationId != operation.IdentificationId))
+			if (_registeredOperations.ToArray().All(o => o.IdentificationId != operation.IdentificationId))
 				_operationBuffer.Add(operation);
 		}
 
@@ -182,8 +182,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		public string GetDeviceInfo()
 		{
 			Logger?.LogInformation("[Bnr main module] Get device info.");
-			string msg = _bnrBase.GetDeviceInfo();
-			return msg;
+			return _bnrBase.GetDeviceInfo();
 		}
 
 		public DeviceStatus? GetStatus()
@@ -322,12 +321,12 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				return true;
 		}
 
-		private BNROperation GetOperationById(int operationId)
+		private BNROperation GetOperationById(int identificationId)
 		{
 			BNROperation operation;
 			lock (_bnrFinishedOperationsLocker)
 			{
-				operation = _finishedOperations.FirstOrDefault(o => o.IdentificationId == operationId);
+				operation = _finishedOperations.FirstOrDefault(o => o.IdentificationId == identificationId);
 			}
 			return operation;
 		}
@@ -341,8 +340,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			Stopwatch sw = Stopwatch.StartNew();
 			while (sw.ElapsedMilliseconds < timeout)
 			{
-				var t = _bnrBase.TransactionStatus;
-				if (t.CashAtBezel)
+				var transactionStatus = _bnrBase.TransactionStatus;
+				if (transactionStatus.CashAtBezel)
 				{
 					Thread.Sleep(10);
 				}
@@ -484,7 +483,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 					}
 					break;
 				case Module.Recycler.StatusOverview recycler:
-					DecodeRecyclerModuleErrors((Module.Recycler.StatusOverview)module);
+					DecodeRecyclerModuleErrors(recycler);
 					if (recycler.BillTransportStatus != BillTransportStatus.Ok)
 					{
 						OnError?.Invoke(new DeviceError
@@ -497,7 +496,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 					}
 					break;
 				case Module.Spine.StatusOverview spine:
-					DecodeSpineModuleErrors((Module.Spine.StatusOverview)module);
+					DecodeSpineModuleErrors(spine);
 					if (spine.BillTransportStatus != BillTransportStatus.Ok)
 					{
 						OnError?.Invoke(new DeviceError
@@ -608,9 +607,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				CashUnit cashUnit = _bnrBase.CashUnit;
 				for (int i = 0; i < cashUnit.LogicalCashUnits.Count; i++)
 				{
-					int logicalCount = cashUnit.LogicalCashUnits[i].CashType.Value;
+					int denominationValue = cashUnit.LogicalCashUnits[i].CashType.Value;
 					int billsCount = cashUnit.PhysicalCashUnits.Where(p => p.UnitId == cashUnit.LogicalCashUnits[i].UnitId).FirstOrDefault().Count;
-					resultMoneyModel.Add(new DenominationBillCount { Count = billsCount, Denomination = String.Join(" ", logicalCount.ToString(), cashUnit.LogicalCashUnits[i].CashType.CurrencyCode) });
+					resultMoneyModel.Add(new DenominationBillCount { Count = billsCount, Denomination = String.Join(" ", denominationValue.ToString(), cashUnit.LogicalCashUnits[i].CashType.CurrencyCode) });
 				}
 				moneymodel = resultMoneyModel;
 			}
@@ -824,7 +823,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 
 		public void AcceptAmount(CancellationToken paymentFinishToken, CancellationToken cancellationToken)
 		{
-			XfsCashOrder _cashOrder = Accept(paymentFinishToken, cancellationToken, false);
+			Accept(paymentFinishToken, cancellationToken, false);
 		}
 
 		/// <summary>
@@ -1244,10 +1243,10 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// or on a completion for this id. When it is true, it throws TimeoutException after
 		/// _bnrDefaultCashInOperationTimeOutInMS (60 s).
 		/// </summary>
-		private BNROperation WaitCashInComplete(int operationId, CancellationToken paymentFinishToken, CancellationToken? cancellationToken, bool withTimeout)
+		private BNROperation WaitCashInComplete(int identificationId, CancellationToken paymentFinishToken, CancellationToken? cancellationToken, bool withTimeout)
 		{
-			BNROperation operation = new BNROperation(operationId);
-			_operationPoll.Add(operation);
+			BNROperation operation = new BNROperation(identificationId);
+			_registeredOperations.Add(operation);
 			var sw = Stopwatch.StartNew();
 			while (!withTimeout || sw.ElapsedMilliseconds < _bnrDefaultCashInOperationTimeOutInMS)
 			{
@@ -1272,10 +1271,10 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			throw new TimeoutException("[Bnr main module] CashIn operation timed out.");
 		}
 
-		private BNROperation WaitOperationComplete(int operationId, EventWaitHandle ewh)
+		private BNROperation WaitOperationComplete(int identificationId, EventWaitHandle ewh)
 		{
-			BNROperation operation = new BNROperation(operationId, ewh);
-			_operationPoll.Add(operation);
+			BNROperation operation = new BNROperation(identificationId, ewh);
+			_registeredOperations.Add(operation);
 			ewh.WaitOne(_bnrDefaultOperationTimeOutInMS);
 			return operation;
 		}
@@ -1288,13 +1287,13 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		private bool WaitOperationComplete(int timeOut)
 		{
 			using EventWaitHandle ewh = new EventWaitHandle(false, EventResetMode.AutoReset);
-			List<BNROperation> tmp = new List<BNROperation>(_operationBuffer);
+			List<BNROperation> bufferedBefore = new List<BNROperation>(_operationBuffer);
 			ewh.WaitOne(timeOut);
-			if (_operationBuffer.Count > tmp.Count)
+			if (_operationBuffer.Count > bufferedBefore.Count)
 			{
-				List<BNROperation> data = _operationBuffer.Where(x => !tmp.Contains(x)).ToList();
-				var obj = data.FirstOrDefault();
-				return obj != null && obj.Result == BnrXfsErrorCode.Ok;
+				List<BNROperation> newOperations = _operationBuffer.Where(x => !bufferedBefore.Contains(x)).ToList();
+				var newOperation = newOperations.FirstOrDefault();
+				return newOperation != null && newOperation.Result == BnrXfsErrorCode.Ok;
 			}
 			return false;
 		}
@@ -1306,12 +1305,12 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// the object comes back without any device result copied into it, so callers that compare
 		/// Result against Ok treat a timeout as a failure.
 		/// </summary>
-		private BNROperation WaitOperationComplete(int operationId, int timeOut)
+		private BNROperation WaitOperationComplete(int identificationId, int timeOut)
 		{
-			BNROperation operation = new BNROperation(operationId);
-			_operationPoll.Add(operation);
+			BNROperation operation = new BNROperation(identificationId);
+			_registeredOperations.Add(operation);
 			Stopwatch sw = Stopwatch.StartNew();
-			Logger?.LogWarning($"[Bnr main module] Entering operation complete loop for operation {operationId}");
+			Logger?.LogWarning($"[Bnr main module] Entering operation complete loop for operation {identificationId}");
 			while (sw.ElapsedMilliseconds < timeOut)
 			{
 				if (CheckOperationBuffer(operation))
@@ -1331,7 +1330,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		{
 			using EventWaitHandle ewh = new EventWaitHandle(false, EventResetMode.AutoReset);
 			BNROperation operation = new BNROperation { OperationId = operationId, };
-			_operationPoll.Add(operation);
+			_registeredOperations.Add(operation);
 			Stopwatch sw = Stopwatch.StartNew();
 			Logger?.LogWarning("[Bnr main module] Entering operation complete loop");
 			while (sw.ElapsedMilliseconds < timeOut)
@@ -1351,16 +1350,16 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// </summary>
 		private bool CheckOperationBuffer(BNROperation operation)
 		{
-			BNROperation operation2;
+			BNROperation finishedOperation;
 			lock (_bnrFinishedOperationsLocker)
 			{
-				operation2 = _finishedOperations.FirstOrDefault(o => o.IdentificationId == operation.IdentificationId);
+				finishedOperation = _finishedOperations.FirstOrDefault(o => o.IdentificationId == operation.IdentificationId);
 			}
-			if (operation2 != null)
+			if (finishedOperation != null)
 			{
-				Logger?.LogInformation(string.Format("[Bnr main module] Taking operation form operation buffer. {0} {1}. Current operation : {2}, {3}", operation2.IdentificationId, operation.OperationId.ToString(), operation.IdentificationId, operation.OperationId.ToString()));
-				operation.Update(operation2);
-				RemoveFinishedOperations(operation2);
+				Logger?.LogInformation(string.Format("[Bnr main module] Taking operation form operation buffer. {0} {1}. Current operation : {2}, {3}", finishedOperation.IdentificationId, operation.OperationId.ToString(), operation.IdentificationId, operation.OperationId.ToString()));
+				operation.Update(finishedOperation);
+				RemoveFinishedOperations(finishedOperation);
 				return true;
 			}
 			return false;
@@ -1368,16 +1367,16 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 
 		private bool CheckOperationBufferByTransactionType(BNROperation operation)
 		{
-			BNROperation operation2;
+			BNROperation finishedOperation;
 			lock (_bnrFinishedOperationsLocker)
 			{
-				operation2 = _finishedOperations.ToList().FirstOrDefault(o => o.OperationId == operation.OperationId);
+				finishedOperation = _finishedOperations.ToList().FirstOrDefault(o => o.OperationId == operation.OperationId);
 			}
-			if (operation2 != null)
+			if (finishedOperation != null)
 			{
-				Logger?.LogInformation(string.Format("[Bnr main module] Taking operation form operation buffer. {0} {1}. Current operation : {2}, {3}", operation2.IdentificationId, operation.OperationId.ToString(), operation.IdentificationId, operation.OperationId.ToString()));
-				operation.Update(operation2);
-				RemoveFinishedOperations(operation2);
+				Logger?.LogInformation(string.Format("[Bnr main module] Taking operation form operation buffer. {0} {1}. Current operation : {2}, {3}", finishedOperation.IdentificationId, operation.OperationId.ToString(), operation.IdentificationId, operation.OperationId.ToString()));
+				operation.Update(finishedOperation);
+				RemoveFinishedOperations(finishedOperation);
 				return true;
 			}
 			return false;
@@ -1388,29 +1387,29 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// entries belong to commands nobody is waiting for any more and must not satisfy a later
 		/// wait. For example, matching id 7 while ids 3 and 5 are still listed removes all three.
 		/// </summary>
-		private void RemoveFinishedOperations(BNROperation operationBuff)
+		private void RemoveFinishedOperations(BNROperation finishedOperation)
 		{
-			Logger?.LogWarning(string.Format("[Bnr main module] Removing finished operation : {0}, {1}, {2}", operationBuff.IdentificationId, operationBuff.OperationId.ToString(), operationBuff.Result.ToString()));
+			Logger?.LogWarning(string.Format("[Bnr main module] Removing finished operation : {0}, {1}, {2}", finishedOperation.IdentificationId, finishedOperation.OperationId.ToString(), finishedOperation.Result.ToString()));
 			lock (_bnrFinishedOperationsLocker)
 			{
-				_finishedOperations.Remove(operationBuff);
+				_finishedOperations.Remove(finishedOperation);
 			}
 
-			List<BNROperation> data;
+			List<BNROperation> olderOperations;
 			lock (_bnrFinishedOperationsLocker)
 			{
 				// The list is copied under the lock, and each removal below takes the lock again.
 				// That way the device callback thread can add completions between removals without
 				// the list being modified during enumeration.
-				data = _finishedOperations.ToList().Where(o => o.IdentificationId < operationBuff.IdentificationId).ToList();
+				olderOperations = _finishedOperations.ToList().Where(o => o.IdentificationId < finishedOperation.IdentificationId).ToList();
 			}
-			if (data == null)
+			if (olderOperations == null)
 			{
-				_logger?.LogInformation($"[BNRMainModule] RemoveFinishedOperations, empty list for {operationBuff.IdentificationId} operation id");
+				_logger?.LogInformation($"[BNRMainModule] RemoveFinishedOperations, empty list for {finishedOperation.IdentificationId} operation id");
 				return;
 			}
 
-			foreach (var item in data)
+			foreach (var item in olderOperations)
 			{
 				Logger?.LogWarning(string.Format("[Bnr main module] Removing finished operation : {0}, {1}, {2}", item.IdentificationId, item.OperationId.ToString(), item.Result.ToString()));
 				lock (_bnrFinishedOperationsLocker)
@@ -1770,14 +1769,14 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		}
 
 		/// <summary>
-		/// Device completion callback. A completion whose id is not in _operationPoll is still
+		/// Device completion callback. A completion whose id is not in _registeredOperations is still
 		/// recorded and also placed in _operationBuffer, which is what the timeout-only
 		/// WaitOperationComplete compares against. Every completion, known or not, ends up in
 		/// _finishedOperations, where the waiting methods pick it up.
 		/// </summary>
 		private void Bnr_OperationCompletedEvent(int identificationId, OperationId operationId, BnrXfsErrorCode result, BnrXfsErrorCode extendedResult, object Data)
 		{
-			BNROperation operation = _operationPoll.FirstOrDefault(o => o.IdentificationId == identificationId);
+			BNROperation operation = _registeredOperations.FirstOrDefault(o => o.IdentificationId == identificationId);
 			if (operation == null)
 			{
 				Logger?.LogError("Unknown operation...");
@@ -1910,15 +1909,13 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				: _bnrBase.CashUnit.LogicalCashUnits.Where(u => u.CuKind == CashUnitKind.Recycler).ToList();
 			Logger?.LogInformation($"[GetPayoutInfo] cashUnit is null {cashUnit == null}");
 			Logger?.LogError("GET PAYOUT INFO ERROR!!!!!!");
-			var resultPayoutCash = new List<BnrCashModel>();
-			IEnumerable<BnrCashModel> cashList = list.Select(m => new BnrCashModel()
+			return list.Select(m => new BnrCashModel()
 			{
 				Count = m.Count,
 				Currency = m.CashType.CurrencyCode,
 				Value = m.CashType.Value,
 				Variant = m.CashType.Variant
 			});
-			return cashList;
 		}
 
 		public DeviceTransactionStatus TransactionStatus
@@ -1947,8 +1944,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			foreach (LogicalCashUnit cash in resultList)
 			{
 				Logger?.LogInformation($"[Bnr main module] Emptying {cash.PhysicalName}, {cash.Count}");
-				int task = _bnrBase.Empty(cash.PhysicalName, toFloat: toFloat);
-				BNROperation bnrOperation = WaitOperationComplete(task, _bnrEmptyTimeoutMS);
+				int identificationId = _bnrBase.Empty(cash.PhysicalName, toFloat: toFloat);
+				BNROperation bnrOperation = WaitOperationComplete(identificationId, _bnrEmptyTimeoutMS);
 				if (bnrOperation.Result != BnrXfsErrorCode.Ok)
 				{
 					Logger?.LogError("[Bnr main module] Error during empting cash recycler " + cash.PhysicalName);
@@ -1985,7 +1982,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			// Denomination text is in whole units, so Value 20000 gives "200 UAH". MaxCount is
 			// fixed at 600.
 			IEnumerable<LogicalCashUnit> cashbox = _bnrBase.CashUnit.LogicalCashUnits.Where(l => l.CuKind == CashUnitKind.CashBox);
-			var result = cashbox.Select(unit => new MoneyModel
+			return cashbox.Select(unit => new MoneyModel
 			{
 				Count = unit.Count,
 				Denomination = String.Join(" ", unit.CashType.Value / _multiplier, unit.CashType.CurrencyCode),
@@ -1993,7 +1990,6 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 				Value = unit.CashType.Value,
 				MoneyType = Entities.Enums.MoneyType.Banknote
 			}).ToList();
-			return result;
 		}
 
 		/// <summary>
@@ -2008,12 +2004,11 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			var list = (GetPayoutInfo() ?? Enumerable.Empty<BnrCashModel>()).OrderByDescending(p => p.Value);
 			foreach (var item in list)
 			{
-				int cashAmount = paymentAmount / item.Value;
-				if (cashAmount <= 0) continue;
-				paymentAmount -= item.Value * cashAmount;
+				int noteCount = paymentAmount / item.Value;
+				if (noteCount <= 0) continue;
+				paymentAmount -= item.Value * noteCount;
 			}
-			int realAmount = amount - paymentAmount;
-			return realAmount;
+			return amount - paymentAmount;
 		}
 
 		/// <summary>
@@ -2029,8 +2024,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 			Logger?.LogWarning($"[Bnr main module] Device reinitialization status : {initializationResult}.");
 			if (!initializationResult)
 			{
-				bool usbflashResult = UsbErrorRecovery();
-				if (!usbflashResult)
+				bool usbRecoveryResult = UsbErrorRecovery();
+				if (!usbRecoveryResult)
 					throw new DeviceTransportException("Bnr device recovery failed");
 			}
 			return true;
@@ -2096,8 +2091,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 
 		public IEnumerable<MoneyModel> GetPayoutInfoMoneyModel(bool useLoader)
 		{
-			var recycleMoneyModel = GetRecycleUnits();
-			var res = recycleMoneyModel.Select(unit => new MoneyModel
+			var recycleUnits = GetRecycleUnits();
+			var res = recycleUnits.Select(unit => new MoneyModel
 			{
 				Count = unit.Count,
 				Denomination = String.Join(" ", unit.CashType.Value / _multiplier, unit.CashType.CurrencyCode),
@@ -2122,10 +2117,10 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 
 		public int RequestLoaderContent()
 		{
-			LogicalCashUnit logicalCashUnits = _bnrBase.CashUnit.LogicalCashUnits.FirstOrDefault(u => u.CuKind == CashUnitKind.Loader);
-			if (logicalCashUnits != null)
+			LogicalCashUnit loaderUnit = _bnrBase.CashUnit.LogicalCashUnits.FirstOrDefault(u => u.CuKind == CashUnitKind.Loader);
+			if (loaderUnit != null)
 			{
-				return logicalCashUnits.Count;
+				return loaderUnit.Count;
 			}
 			else
 				return 0;
@@ -2173,8 +2168,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.BNRMainModule
 		/// </summary>
 		public MoneyModel EmptyRecycler(LogicalCashUnit recycler, bool toFloat)
 		{
-			int task = _bnrBase.Empty(recycler.PhysicalName, toFloat: toFloat);
-			BNROperation bnrOperation = WaitOperationComplete(task, _bnrDefaultCashInOperationTimeOutInMS);
+			int identificationId = _bnrBase.Empty(recycler.PhysicalName, toFloat: toFloat);
+			BNROperation bnrOperation = WaitOperationComplete(identificationId, _bnrDefaultCashInOperationTimeOutInMS);
 			if (bnrOperation.Result != BnrXfsErrorCode.Ok)
 			{
 				Logger?.LogError("[Bnr main module] Error during empting recycler " + recycler.PhysicalName);
