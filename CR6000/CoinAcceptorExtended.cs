@@ -103,7 +103,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             // Any nonzero inhibit status is answered by writing two 0x00 bytes, which disables
             // the acceptor until a payment enables it.
             var resCheckInhibit = (CoinAcceptorStatus)_rawDev.RequestInhibitStatus();
-            if (resCheckInhibit != 0)
+            if (resCheckInhibit != CoinAcceptorStatus.Disabled)
             {
                 Logger?.LogInformation("[Coint acceptor] Coin acceptor enabled. disabling coin acceptor.");
                 _rawDev.ModifyInhibitStatus(new byte[] { 0x00, 0x00 });
