@@ -255,7 +255,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             // host byte order; byte 0 is the status, so at least 9 bytes are needed.
             var paidAmount = BitConverter.ToInt32(data.Skip(1).Take(4).ToArray(), 0);
             var expectedAmount = BitConverter.ToInt32(data.Skip(5).Take(4).ToArray(), 0);
-            return new MoneyOutVerifyModel(paidAmount, expectedAmount, (int)status);
+            return new MoneyOutVerifyModel(paidAmount, expectedAmount, status);
         }
 
         //         123	Request Activity Register	0 - Generate 255 if priority (as bit format data 0-7 and 0-7)

@@ -311,8 +311,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             var res = _rawDev.RequestErrorStatus();
             return new BcrErrorStatusModel
             {
-                device = (BcrErrorStatusDevice)(int)res[0],
-                faultCode = (BcrErrorStatusFaultCode)(int)res[1]
+                device = (BcrErrorStatusDevice)res[0],
+                faultCode = (BcrErrorStatusFaultCode)res[1]
             };
         }
 
@@ -399,7 +399,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             for (int i = 0; i < data.Length / 2; i++)
             {
                 var countableBytes = data.Skip(i * 2).Take(2).ToArray();
-                resultList.Add((int)BitConverter.ToInt16(countableBytes, 0));
+                resultList.Add(BitConverter.ToInt16(countableBytes, 0));
             }
             return resultList;
         }
@@ -868,7 +868,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                 if (toFloat && item.Count > _minFloatLevel)
                 {
 
-                    var hopperNo = (int)item.HopperNo;
+                    var hopperNo = item.HopperNo;
                     var count = item.Count -  _minFloatLevel;
                     DispenseHopperPattern(in hopperNo, in count);
                     result.Add(new MoneyModel
@@ -882,7 +882,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                 else if (!toFloat && item.Count > 0)
                 {
 
-                    var hopperNo = (int)item.HopperNo;
+                    var hopperNo = item.HopperNo;
                     var count = item.Count;
                     DispenseHopperPattern(in hopperNo, in count);
                     result.Add(new MoneyModel
