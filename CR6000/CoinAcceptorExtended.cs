@@ -58,7 +58,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
         /// <summary>
         /// Timer for sending activity register requests
         /// </summary>
-        System.Timers.Timer _t;
+        System.Timers.Timer _pollTimer;
         /// <summary>
         /// on coin accept action
         /// </summary>
@@ -144,32 +144,32 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
         public void StartPoll()
         {
             // This check runs outside the lock. Calling StartPoll twice without EndPoll throws.
-            if (_t != null) throw new InvalidOperationException("Stop polling first");
+            if (_pollTimer != null) throw new InvalidOperationException("Stop polling first");
 
             lock (_timersSyncRoot)
             {
 
                 if (!_rawDev.Connection.IsOpen()) throw new InvalidOperationException("Init first");
                 // Poll the activity register every 1000 ms.
-                _t = new System.Timers.Timer(1000);
-                _t.AutoReset = true;
+                _pollTimer = new System.Timers.Timer(1000);
+                _pollTimer.AutoReset = true;
 
-                _t.Elapsed += ActivityRegisterPoll;
-                _t.Start();
+                _pollTimer.Elapsed += ActivityRegisterPoll;
+                _pollTimer.Start();
 
             }
 
         }
         public void EndPoll()
         {
-            if (_t == null) return;
+            if (_pollTimer == null) return;
 
             lock (_timersSyncRoot)
             {
-                _t.Elapsed -= ActivityRegisterPoll;
-                _t.Stop();
-                _t.Dispose();
-                _t = null;
+                _pollTimer.Elapsed -= ActivityRegisterPoll;
+                _pollTimer.Stop();
+                _pollTimer.Dispose();
+                _pollTimer = null;
             }
 
         }
@@ -225,9 +225,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                 finally
                 {
                     // Restart the timer only if it is still the current one and this tick came
-                    // from it. EndPoll sets _t to null under the same lock, so a tick that
+                    // from it. EndPoll sets _pollTimer to null under the same lock, so a tick that
                     // finishes late never restarts a timer that has been disposed.
-                    if (_t != null && sender == _t) _t.Start();
+                    if (_pollTimer != null && sender == _pollTimer) _pollTimer.Start();
                 }
             }
         }
@@ -563,20 +563,20 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             Logger.LogInformation("[CR6000 Coin acceptor] Requesting coins by type.");
             _rawDev.EnableCoinValidator();
             TransactionStatus = DeviceTransactionStatus.IsProcessing;
-            var flag = true;
+            var canCancel = true;
             
             while (true)
             {
                 // This is true once more than 5 seconds have passed since the last accepted coin.
                 // LastCoinAcceptionDate is static, so all instances share it.
-                var tempFlag = (DateTime.Now - LastCoinAcceptionDate).TotalSeconds > 5;
+                var canCancelNow = (DateTime.Now - LastCoinAcceptionDate).TotalSeconds > 5;
                 // The callback fires only when the state changes, not on every 200 ms pass. The
                 // flag starts true, so the first call happens when the idle time drops to 5
                 // seconds or less.
-                if (flag != tempFlag)
+                if (canCancel != canCancelNow)
                 {
-                    flag = (DateTime.Now - LastCoinAcceptionDate).TotalSeconds > 5;
-                    CanCancelMoneyUploading?.Invoke(flag);
+                    canCancel = (DateTime.Now - LastCoinAcceptionDate).TotalSeconds > 5;
+                    CanCancelMoneyUploading?.Invoke(canCancel);
                 }
                 // A cancelled payment ends only once the singulator has stopped or no coin has
                 // arrived for 5 seconds. This lets coins that are already moving be counted.
@@ -688,8 +688,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
         private bool WaitEscalatorRunningFinish()
         {
             Logger.LogInformation($"[WaitEscalatorRunningFinish] Started");
-            var flag = true;
-            while (flag)
+            var escalatorRunning = true;
+            while (escalatorRunning)
             {
                 var res = RequestActivityRegister();
                 if (res.FaultDetected)
@@ -698,7 +698,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                     RaiseInvokeErrorEvent(new CoinAcceptorErrorEventArgs(CoinAcceptorErrors.Strimming, "Fault error occured"));
                     return false;
                 }
-                flag = res.EscalatorRunning;
+                escalatorRunning = res.EscalatorRunning;
             }
             Logger.LogInformation($"[WaitEscalatorRunningFinish] Finidhed");
             return true;
@@ -774,8 +774,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
 
         public void CoinAudit()
         {
-            var h = RequestAllHoppersBalances();
-            var c = RequestCashboxValue();
+            var hopperBalances = RequestAllHoppersBalances();
+            var cashboxValue = RequestCashboxValue();
         }
 
         private int RequestCashboxValue()
@@ -918,9 +918,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             _rawDev.ModifyCashboxValue(value);
         }
 
-        public void ModifyHopperBalance(int hopperHopperNo, int count)
+        public void ModifyHopperBalance(int hopperNo, int count)
         {
-            _rawDev.ModifyHopperBalance(hopperHopperNo, count);
+            _rawDev.ModifyHopperBalance(hopperNo, count);
         }
 
         public int RequestHopperCapacity(int hopperNo)
