@@ -124,7 +124,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             if (!CheckErrorStatus(resCheckErrorStatus))
                 throw new BcrErrorStatusException(String.Format("[Coin acceptor] Error: {0} - {1}", resCheckErrorStatus.device, resCheckErrorStatus.faultCode));
             // A nonzero MoneyIn at start-up is left over from an earlier transaction. It is only
-            // logged, and line 131 then clears it.
+            // logged, and ClearMoneyCounters below then clears it.
             var pendingAmount = _rawDev.RequestMoneyIn();
             if (pendingAmount > 0)
             {
