@@ -159,11 +159,11 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             {
                 lock (_coinAcceptorLocker)
                 {
-                    var text = "Cpi bcr: \n";
+                    var header = "Cpi bcr: \n";
                     var status = string.Format("Status : {0}\n", CoinAcceptor?.Connection?.IsOpen() ?? false);
                     // Serializes the activity register as indented JSON; a null register
                     // serializes as "null".
-                    return text + status + "Activity register : \n" + GetActivityInfo();
+                    return header + status + "Activity register : \n" + GetActivityInfo();
                 }
             }
             catch (Exception ex)
@@ -253,10 +253,10 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
         public MoneyOutVerifyModel DispenseAmount(decimal amount)
         {
             Logger?.LogDebug($"[CP6000CoinRecycler] Starting coin dispensing. Amount: {amount}");
-            var dispenceModel = CoinAcceptor?.MoneyOutTransaction((int)amount);
-            Logger?.LogDebug($"[CP6000CoinRecycler] Amount dispensed successful " + JsonConvert.SerializeObject(dispenceModel, Formatting.Indented));
+            var dispenseModel = CoinAcceptor?.MoneyOutTransaction((int)amount);
+            Logger?.LogDebug($"[CP6000CoinRecycler] Amount dispensed successful " + JsonConvert.SerializeObject(dispenseModel, Formatting.Indented));
             
-            return dispenceModel;
+            return dispenseModel;
         }
 
         /// <summary>
@@ -640,9 +640,9 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
         {
             Logger?.LogInformation("[Cp6000] Coin denomination: " + coinIdentifier);
             var substring = new string(coinIdentifier.Skip(2).Take(3).ToArray());
-            var intString = int.Parse(substring);
+            var coinValue = int.Parse(substring);
 
-            return string.Join(" ", ((decimal)intString / Multiplier).ToString(), new string(coinIdentifier.Take(2).ToArray()), new string(coinIdentifier.Skip(5).Take(1).ToArray()));
+            return string.Join(" ", ((decimal)coinValue / Multiplier).ToString(), new string(coinIdentifier.Take(2).ToArray()), new string(coinIdentifier.Skip(5).Take(1).ToArray()));
         }
 
         /// <summary>
@@ -671,11 +671,11 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                     {
                         Logger?.LogWarning($"[Cp6000] emptyHopper : hoper {hopperWithCoins.CoinIdentifier}, {hopperWithCoins.Count}");
                         DispenseHopperPattern(hopperWithCoins.HopperNo, moneyModel.Count);
-                        var allHoppers2 = CoinAcceptor.RequestAllHoppersBalances().Where(h => !string.IsNullOrEmpty(h.CoinIdentifier));
-                        var hopperWithCoins2 = allHoppers2.FirstOrDefault(h => GetCoinDenomination(h.CoinIdentifier) == moneyModel.Denomination);
+                        var allHoppersAfterDispense = CoinAcceptor.RequestAllHoppersBalances().Where(h => !string.IsNullOrEmpty(h.CoinIdentifier));
+                        var hopperAfterDispense = allHoppersAfterDispense.FirstOrDefault(h => GetCoinDenomination(h.CoinIdentifier) == moneyModel.Denomination);
                         var dispatchedHopper = new MoneyModel()
                         {
-                            Count = hopperWithCoins.Count - hopperWithCoins2.Count,
+                            Count = hopperWithCoins.Count - hopperAfterDispense.Count,
                             Denomination = moneyModel.Denomination,
                             MoneyType = MoneyType.Coin,
                             Value = moneyModel.Value
