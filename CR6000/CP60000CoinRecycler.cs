@@ -673,14 +673,13 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                         DispenseHopperPattern(hopperWithCoins.HopperNo, moneyModel.Count);
                         var allHoppersAfterDispense = CoinAcceptor.RequestAllHoppersBalances().Where(h => !string.IsNullOrEmpty(h.CoinIdentifier));
                         var hopperAfterDispense = allHoppersAfterDispense.FirstOrDefault(h => GetCoinDenomination(h.CoinIdentifier) == moneyModel.Denomination);
-                        var dispatchedHopper = new MoneyModel()
+                        return new MoneyModel()
                         {
                             Count = hopperWithCoins.Count - hopperAfterDispense.Count,
                             Denomination = moneyModel.Denomination,
                             MoneyType = MoneyType.Coin,
                             Value = moneyModel.Value
                         };
-                        return dispatchedHopper;
                     }
                     return null;
                 }
@@ -709,14 +708,13 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                     if (hopperWithCoins != null && hopper.Count > floatLevel)
                     {
                         DispenseHopperPattern(hopperWithCoins.HopperNo, hopper.Count - floatLevel);
-                        var dispatchedHopper = new MoneyModel()
+                        return new MoneyModel()
                         {
                             Count = hopper.Count - floatLevel,
                             Denomination = moneyModel.Denomination,
                             MoneyType = MoneyType.Coin,
                             Value = moneyModel.Value
                         };
-                        return dispatchedHopper;
                     }
                     return null;
                 }

@@ -119,8 +119,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             // Reports enabled (1) when either inhibit mask byte is non-zero, that is when any coin
             // position is accepted; a response shorter than two bytes counts as disabled (0), so a
             // short reply can't be told apart from a disabled device.
-            var enabled = (respond.Data[0] > 0 || respond.Data[1] > 0) ? 1 : 0;
-            return enabled;
+            return (respond.Data[0] > 0 || respond.Data[1] > 0) ? 1 : 0;
         }
 
 
