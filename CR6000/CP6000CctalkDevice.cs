@@ -319,8 +319,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             // The first 6 bytes are the ASCII coin identifier and bytes 6-7 the 16-bit balance, so
             // replies shorter than 8 bytes are rejected.
             var coin = ParseAsciiHelper(response.Data.Take(6).ToArray());
-            byte[] var = response.Data.Skip(6).Take(2).ToArray();
-            Int16 balance = BitConverter.ToInt16(var, 0);
+            byte[] balanceBytes = response.Data.Skip(6).Take(2).ToArray();
+            Int16 balance = BitConverter.ToInt16(balanceBytes, 0);
 
             return new CoinHopperBalance() { CoinIdentifier = coin, Count = balance, HopperNo = hopperNo };
         }
