@@ -715,7 +715,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
                 return null;
             }
             WaitProcessingMoneyOutStatusClear();
-            return new MoneyOutVerifyModel(System.Decimal.One, 2, 3);
+            return new MoneyOutVerifyModel(1, 2, 3);
         }
 
         /// <summary>
