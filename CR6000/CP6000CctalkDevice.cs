@@ -119,8 +119,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             // Reports enabled (1) when either inhibit mask byte is non-zero, that is when any coin
             // position is accepted; a response shorter than two bytes counts as disabled (0), so a
             // short reply can't be told apart from a disabled device.
-            var enabled = (respond.Data[0] > 0 || respond.Data[1] > 0) ? 1 : 0;
-            return enabled;
+            return (respond.Data[0] > 0 || respond.Data[1] > 0) ? 1 : 0;
         }
 
 
@@ -255,7 +254,7 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             // host byte order; byte 0 is the status, so at least 9 bytes are needed.
             var paidAmount = BitConverter.ToInt32(data.Skip(1).Take(4).ToArray(), 0);
             var expectedAmount = BitConverter.ToInt32(data.Skip(5).Take(4).ToArray(), 0);
-            return new MoneyOutVerifyModel(paidAmount, expectedAmount, (int)status);
+            return new MoneyOutVerifyModel(paidAmount, expectedAmount, status);
         }
 
         //         123	Request Activity Register	0 - Generate 255 if priority (as bit format data 0-7 and 0-7)
@@ -320,8 +319,8 @@ namespace Mint.Hardware.CashRecycler.CpiBNR.CR6000
             // The first 6 bytes are the ASCII coin identifier and bytes 6-7 the 16-bit balance, so
             // replies shorter than 8 bytes are rejected.
             var coin = ParseAsciiHelper(response.Data.Take(6).ToArray());
-            byte[] var = response.Data.Skip(6).Take(2).ToArray();
-            Int16 balance = BitConverter.ToInt16(var, 0);
+            byte[] balanceBytes = response.Data.Skip(6).Take(2).ToArray();
+            Int16 balance = BitConverter.ToInt16(balanceBytes, 0);
 
             return new CoinHopperBalance() { CoinIdentifier = coin, Count = balance, HopperNo = hopperNo };
         }
